@@ -1,0 +1,59 @@
+using System;
+
+namespace PelsaRix.Client.Services.Search
+{
+    /// <summary>
+    /// کمک‌متد مشترک برای نرمال‌سازی و اعتبارسنجی ورودی‌های جستجو در کل اپ.
+    /// </summary>
+    public static class SearchInputHelper
+    {
+        /// <summary>
+        /// متن را Trim می‌کند؛ اگر null یا empty شود به null تبدیل می‌کند.
+        /// </summary>
+        public static string? Normalize(string? value)
+        {
+            // Whitespace-only input also becomes null, so callers need only a null check rather
+            // than separate empty and blank checks.
+            if (string.IsNullOrWhiteSpace(value))
+                return null;
+            return value.Trim();
+        }
+
+        /// <summary>
+        /// اعتبارسنجی فعال برای جستجوی VAG:
+        /// - PartNumber: حداقل 6 کاراکتر بعد از Trim
+        /// - SoftwareNumber: حداقل 4 کاراکتر
+        /// - Brand: حداقل 3 کاراکتر
+        /// </summary>
+        public static bool ValidateVagSearch(string? partNumber, string? softwareNumber, string? brand)
+        {
+            var p = Normalize(partNumber) ?? string.Empty;
+            var s = Normalize(softwareNumber) ?? string.Empty;
+            var b = Normalize(brand) ?? string.Empty;
+
+            // Any single field reaching its minimum is enough. For example, part "12345" (5
+            // characters) fails, but software "1234" passes, so the whole search is valid. All
+            // fields empty returns false.
+            return p.Length >= 6 || s.Length >= 4 || b.Length >= 3;
+        }
+
+        /// <summary>
+        /// قوانین اعتبارسنجی صفحهٔ ORI:
+        /// - PartNumber: حداقل 6 کاراکتر
+        /// - SoftwareNumber: حداقل 4 کاراکتر
+        /// - EcuBuild: حداقل 3 کاراکتر
+        /// - VehicleProducer: حداقل 3 کاراکتر
+        /// </summary>
+        public static bool ValidateOriSearch(string? partNumber, string? softwareNumber, string? ecuBuild, string? vehicleProducer)
+        {
+            var p = Normalize(partNumber) ?? string.Empty;
+            var s = Normalize(softwareNumber) ?? string.Empty;
+            var b = Normalize(ecuBuild) ?? string.Empty;
+            var v = Normalize(vehicleProducer) ?? string.Empty;
+
+            // This uses the same any-of rule as the VAG check. Here the third and fourth fields
+            // each need 3 characters.
+            return p.Length >= 6 || s.Length >= 4 || b.Length >= 3 || v.Length >= 3;
+        }
+    }
+}

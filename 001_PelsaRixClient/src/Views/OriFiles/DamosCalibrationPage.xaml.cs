@@ -1,0 +1,118 @@
+using System;
+using System.Collections.Generic;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using PelsaRix.Client.Controls;
+using PelsaRix.Client.Helper;
+using PelsaRix.Client.ViewModels.OriFiles;
+using System.Windows.Data;
+
+namespace PelsaRix.Client.Views.OriFiles
+{
+	public class DamosCalibrationPage : UserControl, IComponentConnector
+	{
+		private readonly DamosCalibrationViewModel _viewModel;
+
+		internal Grid MainContent;
+
+		internal Button BackBtn;
+
+		private bool _contentLoaded;
+
+		public DamosCalibrationPage()
+		{
+			InitializeComponent();
+			_viewModel = new DamosCalibrationViewModel();
+			base.DataContext = _viewModel;
+			Loaded += delegate
+			{
+				_viewModel.RefreshSessionExpiredState();
+				LogVisualTree();
+			};
+		}
+
+		private void LogVisualTree()
+		{
+			AppLogger.Log("--- START RUNTIME VISUAL TREE INSPECTION ---");
+			List<LoadingOverlay> list = new List<LoadingOverlay>();
+			FindOverlays(this, list);
+			AppLogger.Log($"Found {list.Count} LoadingOverlay instances in the visual tree.");
+			int num = 1;
+			foreach (LoadingOverlay item in list)
+			{
+				string text = ((!string.IsNullOrEmpty(item.Name)) ? item.Name : "(Unnamed)");
+				Visibility visibility = item.Visibility;
+				string text2 = item.DataContext?.GetType().Name ?? "null";
+				string text3 = BindingOperations.GetBinding(item, LoadingOverlay.IsActiveProperty)?.Path?.Path ?? "None";
+				string text4 = BindingOperations.GetBinding(item, UIElement.VisibilityProperty)?.Path?.Path ?? "None";
+				AppLogger.Log($"Instance {num}: Name={text}, Visibility={visibility}, DataContext={text2}");
+				AppLogger.Log($"Instance {num} Bindings: IsActive -> {text3}, Visibility -> {text4}");
+				num++;
+			}
+			AppLogger.Log("--- END RUNTIME VISUAL TREE INSPECTION ---");
+		}
+
+		private void FindOverlays(DependencyObject parent, List<LoadingOverlay> list)
+		{
+			if (parent == null)
+			{
+				return;
+			}
+			int childrenCount = VisualTreeHelper.GetChildrenCount(parent);
+			for (int i = 0; i < childrenCount; i++)
+			{
+				DependencyObject child = VisualTreeHelper.GetChild(parent, i);
+				if (child is LoadingOverlay item)
+				{
+					list.Add(item);
+				}
+				FindOverlays(child, list);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		public void InitializeComponent()
+		{
+			if (!_contentLoaded)
+			{
+				_contentLoaded = true;
+				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/orifiles/damoscalibrationpage.xaml", UriKind.Relative);
+				Application.LoadComponent(this, resourceLocator);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		internal Delegate _CreateDelegate(Type delegateType, string handler)
+		{
+			return Delegate.CreateDelegate(delegateType, this, handler);
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		void IComponentConnector.Connect(int connectionId, object target)
+		{
+			switch (connectionId)
+			{
+			case 1:
+				MainContent = (Grid)target;
+				break;
+			case 2:
+				BackBtn = (Button)target;
+				break;
+			default:
+				_contentLoaded = true;
+				break;
+			}
+		}
+	}
+}

@@ -1,0 +1,297 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using PelsaRix.Client.AppHelper;
+using PelsaRix.Client.Controls;
+using PelsaRix.Client.Helper;
+using PelsaRix.Client.Resources.Strings;
+using PelsaRix.Client.Shared.Services;
+using PelsaRix.Client.ViewModels.ServiceRequests.Core;
+
+namespace PelsaRix.Client.Views.ServiceRequests.Core
+{
+	public class EcuOtpClone : UserControl, IComponentConnector
+	{
+		private readonly EcuServiceRequestViewModel _viewModel;
+
+		private static readonly SolidColorBrush HighlightBrush;
+
+		internal Grid MainContent;
+
+		internal LoadingOverlay LoadingOverlayControl;
+
+		internal ComboBox EcuList;
+
+		internal Border OldEepDropBorder;
+
+		internal TextBox OldEepPathTxt;
+
+		internal Border OldFlsDropBorder;
+
+		internal TextBox OldFlsPathTxt;
+
+		internal Border NewEepDropBorder;
+
+		internal TextBox NewEepPathTxt;
+
+		internal Border NewFlsDropBorder;
+
+		internal TextBox NewFlsPathTxt;
+
+		internal Button SendBtn;
+
+		internal Button BackBtn;
+
+		private bool _contentLoaded;
+
+		public EcuOtpClone(string PageId)
+		{
+			InitializeComponent();
+			_viewModel = new EcuServiceRequestViewModel(PageId);
+			base.DataContext = _viewModel;
+			Loaded += delegate
+			{
+				if (FindName("LoadingOverlayControl") is LoadingOverlay overlay)
+				{
+					_viewModel.SetLoadingOverlay(overlay);
+				}
+				_viewModel.RefreshSessionExpiredState();
+			};
+			Unloaded += delegate
+			{
+				_viewModel.CancelPageOperations();
+			};
+		}
+
+		private void DragOver_Handler(Border border, DragEventArgs e)
+		{
+			if (e.Data.GetDataPresent(DataFormats.FileDrop))
+			{
+				e.Effects = DragDropEffects.Copy;
+				border.BorderBrush = HighlightBrush;
+			}
+			else
+			{
+				e.Effects = DragDropEffects.None;
+			}
+			e.Handled = true;
+		}
+
+		private void DragLeave_Handler(Border border, DragEventArgs e)
+		{
+			border.BorderBrush = Brushes.Transparent;
+			e.Handled = true;
+		}
+
+		private void Drop_Handler(Border border, DragEventArgs e, Action<string> setPath, string logTag)
+		{
+			border.BorderBrush = Brushes.Transparent;
+			_viewModel.RefreshSessionExpiredState();
+			if (_viewModel.IsSessionExpired)
+			{
+				return;
+			}
+			try
+			{
+				if (!e.Data.GetDataPresent(DataFormats.FileDrop))
+				{
+					return;
+				}
+				string[] array = (string[])e.Data.GetData(DataFormats.FileDrop);
+				if (array != null && array.Length != 0)
+				{
+					string text = array[0];
+					if (string.IsNullOrEmpty(text) || !File.Exists(text))
+					{
+						MessageBoxHelper.ShowWarning(Strings.DroppedFileDoesNotExistMessage, Strings.Validation);
+					}
+					else
+					{
+						FileValidationResult fileValidationResult = _viewModel.GetFileValidation().ValidateFile(text);
+						if (!fileValidationResult.IsValid)
+						{
+							MessageBoxHelper.ShowWarning(Strings.FileValidationFailed + ":\n\n" + fileValidationResult.ErrorMessage + "\n\n" + Strings.PleaseSelectDifferentFile, Strings.InvalidFile);
+						}
+						else
+						{
+							setPath(text);
+						}
+					}
+				}
+			}
+			catch (Exception ex)
+			{
+				AppLogger.LogError(logTag, ex);
+				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+			}
+		}
+
+		private void OldEepDrop_DragOver(object sender, DragEventArgs e)
+		{
+			DragOver_Handler(OldEepDropBorder, e);
+		}
+
+		private void OldEepDrop_DragLeave(object sender, DragEventArgs e)
+		{
+			DragLeave_Handler(OldEepDropBorder, e);
+		}
+
+		private void OldEepDrop_Drop(object sender, DragEventArgs e)
+		{
+			Drop_Handler(OldEepDropBorder, e, delegate(string path)
+			{
+				_viewModel.OldEepTxt = path;
+			}, "OldEepDrop");
+		}
+
+		private void OldFlsDrop_DragOver(object sender, DragEventArgs e)
+		{
+			DragOver_Handler(OldFlsDropBorder, e);
+		}
+
+		private void OldFlsDrop_DragLeave(object sender, DragEventArgs e)
+		{
+			DragLeave_Handler(OldFlsDropBorder, e);
+		}
+
+		private void OldFlsDrop_Drop(object sender, DragEventArgs e)
+		{
+			Drop_Handler(OldFlsDropBorder, e, delegate(string path)
+			{
+				_viewModel.OldFlashTxt = path;
+			}, "OldFlsDrop");
+		}
+
+		private void NewEepDrop_DragOver(object sender, DragEventArgs e)
+		{
+			DragOver_Handler(NewEepDropBorder, e);
+		}
+
+		private void NewEepDrop_DragLeave(object sender, DragEventArgs e)
+		{
+			DragLeave_Handler(NewEepDropBorder, e);
+		}
+
+		private void NewEepDrop_Drop(object sender, DragEventArgs e)
+		{
+			Drop_Handler(NewEepDropBorder, e, delegate(string path)
+			{
+				_viewModel.NewEepTxt = path;
+			}, "NewEepDrop");
+		}
+
+		private void NewFlsDrop_DragOver(object sender, DragEventArgs e)
+		{
+			DragOver_Handler(NewFlsDropBorder, e);
+		}
+
+		private void NewFlsDrop_DragLeave(object sender, DragEventArgs e)
+		{
+			DragLeave_Handler(NewFlsDropBorder, e);
+		}
+
+		private void NewFlsDrop_Drop(object sender, DragEventArgs e)
+		{
+			Drop_Handler(NewFlsDropBorder, e, delegate(string path)
+			{
+				_viewModel.NewFlashTxt = path;
+			}, "NewFlsDrop");
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		public void InitializeComponent()
+		{
+			if (!_contentLoaded)
+			{
+				_contentLoaded = true;
+				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/servicerequests/core/ecuotpclone.xaml", UriKind.Relative);
+				Application.LoadComponent(this, resourceLocator);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		internal Delegate _CreateDelegate(Type delegateType, string handler)
+		{
+			return Delegate.CreateDelegate(delegateType, this, handler);
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		void IComponentConnector.Connect(int connectionId, object target)
+		{
+			switch (connectionId)
+			{
+			case 1:
+				MainContent = (Grid)target;
+				break;
+			case 2:
+				LoadingOverlayControl = (LoadingOverlay)target;
+				break;
+			case 3:
+				EcuList = (ComboBox)target;
+				break;
+			case 4:
+				OldEepDropBorder = (Border)target;
+				OldEepDropBorder.PreviewDragOver += OldEepDrop_DragOver;
+				OldEepDropBorder.PreviewDragLeave += OldEepDrop_DragLeave;
+				OldEepDropBorder.PreviewDrop += OldEepDrop_Drop;
+				break;
+			case 5:
+				OldEepPathTxt = (TextBox)target;
+				break;
+			case 6:
+				OldFlsDropBorder = (Border)target;
+				OldFlsDropBorder.PreviewDragOver += OldFlsDrop_DragOver;
+				OldFlsDropBorder.PreviewDragLeave += OldFlsDrop_DragLeave;
+				OldFlsDropBorder.PreviewDrop += OldFlsDrop_Drop;
+				break;
+			case 7:
+				OldFlsPathTxt = (TextBox)target;
+				break;
+			case 8:
+				NewEepDropBorder = (Border)target;
+				NewEepDropBorder.PreviewDragOver += NewEepDrop_DragOver;
+				NewEepDropBorder.PreviewDragLeave += NewEepDrop_DragLeave;
+				NewEepDropBorder.PreviewDrop += NewEepDrop_Drop;
+				break;
+			case 9:
+				NewEepPathTxt = (TextBox)target;
+				break;
+			case 10:
+				NewFlsDropBorder = (Border)target;
+				NewFlsDropBorder.PreviewDragOver += NewFlsDrop_DragOver;
+				NewFlsDropBorder.PreviewDragLeave += NewFlsDrop_DragLeave;
+				NewFlsDropBorder.PreviewDrop += NewFlsDrop_Drop;
+				break;
+			case 11:
+				NewFlsPathTxt = (TextBox)target;
+				break;
+			case 12:
+				SendBtn = (Button)target;
+				break;
+			case 13:
+				BackBtn = (Button)target;
+				break;
+			default:
+				_contentLoaded = true;
+				break;
+			}
+		}
+
+		static EcuOtpClone()
+		{
+			HighlightBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#007ACC"));
+		}
+	}
+}

@@ -1,0 +1,215 @@
+using System;
+using System.CodeDom.Compiler;
+using System.ComponentModel;
+using System.Diagnostics;
+using System.IO;
+using System.Runtime.CompilerServices;
+using System.Runtime.Versioning;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Markup;
+using System.Windows.Media;
+using PelsaRix.Client.AppHelper;
+using PelsaRix.Client.Controls;
+using PelsaRix.Client.Helper;
+using PelsaRix.Client.Resources.Strings;
+using PelsaRix.Client.Shared.Services;
+using PelsaRix.Client.ViewModels.ServiceRequests.Core;
+using Microsoft.Win32;
+using Strings = PelsaRix.Client.Resources.Strings.Strings;
+
+namespace PelsaRix.Client.Views.ServiceRequests.Core
+{
+	public class RequestEcuOriFiles : UserControl, IComponentConnector
+	{
+		private readonly RequestEcuOriFilesViewModel _viewModel;
+
+		internal Grid MainContent;
+
+		internal Border ModFileDropBorder;
+
+		internal Button ModFileBtn;
+
+		internal Button BackBtn;
+
+		internal LoadingOverlay LoadingOverlayControl;
+
+		private bool _contentLoaded;
+
+		public RequestEcuOriFiles()
+		{
+			InitializeComponent();
+			_viewModel = new RequestEcuOriFilesViewModel(null);
+			base.DataContext = _viewModel;
+			Loaded += delegate
+			{
+				if (FindName("LoadingOverlayControl") is LoadingOverlay overlay)
+				{
+					_viewModel.SetLoadingOverlay(overlay);
+				}
+				_viewModel.RefreshSessionExpiredState();
+			};
+			Unloaded += delegate
+			{
+				_viewModel.CancelPageOperations();
+			};
+		}
+
+		private void BrowseModFile_Click(object sender, RoutedEventArgs e)
+		{
+			_viewModel.RefreshSessionExpiredState();
+			if (_viewModel.IsSessionExpired)
+			{
+				return;
+			}
+			try
+			{
+				OpenFileDialog openFileDialog = new OpenFileDialog
+				{
+					Title = Strings.SelectModFile,
+					Filter = "All Files (*.*)|*.*|Bin Files (*.bin)|*.bin|Mod Files (*.mod)|*.mod"
+				};
+				if (openFileDialog.ShowDialog() == true)
+				{
+					string fileName = openFileDialog.FileName;
+					if (string.IsNullOrEmpty(fileName) || !File.Exists(fileName))
+					{
+						MessageBoxHelper.ShowWarning(Strings.SelectedFileDoesNotExistMessage, Strings.Validation);
+						return;
+					}
+					FileValidationService fileValidation = _viewModel.GetFileValidation();
+					if (fileValidation != null)
+					{
+						FileValidationResult fileValidationResult = fileValidation.ValidateFile(fileName);
+						if (!fileValidationResult.IsValid)
+						{
+							MessageBoxHelper.ShowWarning(Strings.FileValidationFailed + ":\n\n" + fileValidationResult.ErrorMessage + "\n\n" + Strings.PleaseSelectDifferentFile, Strings.InvalidFile);
+							return;
+						}
+					}
+					_viewModel.ModFilePath = fileName;
+				}
+			}
+			catch (Exception ex)
+			{
+				AppLogger.LogError("BrowseModFile_Click", ex);
+				MessageBoxHelper.ShowDialog(Strings.Error_SelectFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+			}
+		}
+
+		private void ModFileDrop_DragOver(object sender, DragEventArgs e)
+		{
+			if (e.Data.GetDataPresent(DataFormats.FileDrop))
+			{
+				e.Effects = DragDropEffects.Copy;
+				ModFileDropBorder.BorderBrush = new SolidColorBrush((Color)ColorConverter.ConvertFromString("#007ACC"));
+			}
+			else
+			{
+				e.Effects = DragDropEffects.None;
+			}
+			e.Handled = true;
+		}
+
+		private void ModFileDrop_DragLeave(object sender, DragEventArgs e)
+		{
+			ModFileDropBorder.BorderBrush = Brushes.Transparent;
+			e.Handled = true;
+		}
+
+		private void ModFileDrop_Drop(object sender, DragEventArgs e)
+		{
+			ModFileDropBorder.BorderBrush = Brushes.Transparent;
+			_viewModel.RefreshSessionExpiredState();
+			if (_viewModel.IsSessionExpired)
+			{
+				return;
+			}
+			try
+			{
+				if (!e.Data.GetDataPresent(DataFormats.FileDrop))
+				{
+					return;
+				}
+				string[] array = (string[])e.Data.GetData(DataFormats.FileDrop);
+				if (array == null || array.Length == 0)
+				{
+					return;
+				}
+				string text = array[0];
+				if (string.IsNullOrEmpty(text) || !File.Exists(text))
+				{
+					MessageBoxHelper.ShowWarning(Strings.DroppedFileDoesNotExistMessage, Strings.Validation);
+					return;
+				}
+				FileValidationService fileValidation = _viewModel.GetFileValidation();
+				if (fileValidation != null)
+				{
+					FileValidationResult fileValidationResult = fileValidation.ValidateFile(text);
+					if (!fileValidationResult.IsValid)
+					{
+						MessageBoxHelper.ShowWarning(Strings.FileValidationFailed + ":\n\n" + fileValidationResult.ErrorMessage + "\n\n" + Strings.PleaseSelectDifferentFile, Strings.InvalidFile);
+						return;
+					}
+				}
+				_viewModel.ModFilePath = text;
+			}
+			catch (Exception ex)
+			{
+				AppLogger.LogError("ModFileDrop_Drop", ex);
+				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		public void InitializeComponent()
+		{
+			if (!_contentLoaded)
+			{
+				_contentLoaded = true;
+				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/servicerequests/core/requestecuorifiles.xaml", UriKind.Relative);
+				Application.LoadComponent(this, resourceLocator);
+			}
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		internal Delegate _CreateDelegate(Type delegateType, string handler)
+		{
+			return Delegate.CreateDelegate(delegateType, this, handler);
+		}
+
+		[DebuggerNonUserCode]
+		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
+		[EditorBrowsable(EditorBrowsableState.Never)]
+		void IComponentConnector.Connect(int connectionId, object target)
+		{
+			switch (connectionId)
+			{
+			case 1:
+				MainContent = (Grid)target;
+				break;
+			case 2:
+				ModFileDropBorder = (Border)target;
+				ModFileDropBorder.PreviewDrop += ModFileDrop_Drop;
+				ModFileDropBorder.PreviewDragOver += ModFileDrop_DragOver;
+				ModFileDropBorder.PreviewDragLeave += ModFileDrop_DragLeave;
+				break;
+			case 3:
+				ModFileBtn = (Button)target;
+				ModFileBtn.Click += BrowseModFile_Click;
+				break;
+			case 4:
+				BackBtn = (Button)target;
+				break;
+			case 5:
+				LoadingOverlayControl = (LoadingOverlay)target;
+				break;
+			default:
+				_contentLoaded = true;
+				break;
+			}
+		}
+	}
+}
