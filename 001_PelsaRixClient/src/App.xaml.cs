@@ -1,0 +1,65 @@
+using System.Windows;
+using System.Windows.Controls;
+using PelsaRix.Client.Helper;
+using PelsaRix.Client.Infrastructure;
+using PelsaRix.Client.Models;
+using PelsaRix.Client.Services;
+using PelsaRix.Client.State;
+using PelsaRix.Client.Views.Menu;
+using PelsaRix.Client.Views.Shell;
+
+namespace PelsaRix.Client
+{
+    /// <summary>
+    /// The program's start: language, seed data, services, views and tools are set up before the
+    /// main window opens.
+    /// </summary>
+    public partial class App : Application
+    {
+        /// <summary>
+        /// The main window's frame; NavigationService shows every view in it.
+        /// </summary>
+        public static Frame MainFrame { get; set; }
+
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            base.OnStartup(e);
+
+            LanguageService.Instance.Initialize();
+            SeedDataManager.EnsureSeedData();
+            RegisterServices();
+            RegisterViews(NavigationService.Instance);
+            RegisterTools();
+
+            MainWindow = new MainWindow();
+            MainWindow.Show();
+        }
+
+        private static void RegisterServices()
+        {
+        }
+
+        private static void RegisterViews(NavigationService navigation)
+        {
+            // Start and shell
+            navigation.Register(ViewKeys.Home, _ => new HomeMenuPage());
+
+            // Account
+
+            // Offline tools and info pages
+
+            // ECU services and file repositories
+
+            // Support
+
+            // Service requests
+        }
+
+        private static void RegisterTools()
+        {
+            // Home tools
+
+            // ECU services
+        }
+    }
+}
