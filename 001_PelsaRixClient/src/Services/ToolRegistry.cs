@@ -1,4 +1,3 @@
-using PelsaRix.Client.Services.Navigation;
 using System;
 using System.Collections.Generic;
 using System.Linq;

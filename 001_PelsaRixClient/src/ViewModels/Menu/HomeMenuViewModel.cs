@@ -1,5 +1,3 @@
-using PelsaRix.Client.Frames.Menu;
-using PelsaRix.Client.Resources.Authorizations;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.Shared.ViewModels;
 using PelsaRix.Shared.Models;

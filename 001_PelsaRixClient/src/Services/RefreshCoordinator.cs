@@ -1,0 +1,81 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Newtonsoft.Json;
+using PelsaRix.Client.Helper;
+using PelsaRix.Shared.Constants;
+using PelsaRix.Shared.Models;
+
+namespace PelsaRix.Client.Services
+{
+    /// <summary>
+    /// Renews the session's tokens with the stored refresh token, one refresh at a time: callers
+    /// that arrive while a refresh runs wait for it and share its outcome. A refresh token the
+    /// server refuses ends the session (tokens cleared); a network failure leaves it as it is.
+    /// </summary>
+    public static class RefreshCoordinator
+    {
+        private static readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
+        private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+        public static async Task<bool> TryRefreshAsync()
+        {
+            var refreshToken = TokenStore.GetRefreshToken();
+            if (string.IsNullOrWhiteSpace(refreshToken))
+                return false;
+
+            await _gate.WaitAsync();
+            try
+            {
+                // Another caller renewed the tokens while this one waited.
+                var current = TokenStore.GetRefreshToken();
+                if (!string.Equals(current, refreshToken, StringComparison.Ordinal))
+                    return !string.IsNullOrWhiteSpace(current);
+
+                var expiresAt = TokenStore.GetRefreshTokenExpiresAtUtc();
+                if (expiresAt.HasValue && expiresAt.Value <= DateTime.UtcNow)
+                {
+                    TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                    return false;
+                }
+
+                var body = JsonConvert.SerializeObject(new { RefreshToken = refreshToken });
+                using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
+                using (var response = await _httpClient.PostAsync(ConstantsComon.Api.UserApiUrlRefresh, content))
+                {
+                    if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.BadRequest)
+                    {
+                        AppLogger.Log("RefreshCoordinator", "Refresh token refused; the session has ended");
+                        TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                        return false;
+                    }
+                    if (!response.IsSuccessStatusCode)
+                        return false;
+
+                    var auth = JsonConvert.DeserializeObject<AuthResponse>(await response.Content.ReadAsStringAsync());
+                    if (auth == null || string.IsNullOrEmpty(auth.Token))
+                        return false;
+
+                    return TokenStore.SaveTokensIfRefreshTokenMatches(
+                        refreshToken,
+                        auth.Token,
+                        auth.RefreshToken,
+                        auth.AccessTokenExpiresAtUtc,
+                        auth.RefreshTokenExpiresAtUtc);
+                }
+            }
+            catch (Exception ex) when (ex is HttpRequestException || ex is TaskCanceledException)
+            {
+                AppLogger.LogError("RefreshCoordinator.TryRefreshAsync", ex);
+                return false;
+            }
+            finally
+            {
+                _gate.Release();
+            }
+        }
+    }
+}
