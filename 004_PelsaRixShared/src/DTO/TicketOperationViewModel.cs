@@ -1,0 +1,9 @@
+namespace PelsaRix.Shared.DTO
+{
+    /// <summary>
+    /// One operation requested on a ticket.
+    /// </summary>
+    public class TicketOperationViewModel
+    {
+    }
+}
