@@ -58,6 +58,13 @@ namespace PelsaRix.Client
         private static void RegisterTools()
         {
             // Home tools
+            ToolRegistry.Register(new ToolDefinition(
+                ViewKeys.EcuServicesMenu,
+                Constants.MenuHome.Services,
+                "/Images/Tools/PelsaRixIcon.png",
+                PageCategory.HomeTool,
+                canNavigate: () => SessionState.IsActivated,
+                fallbackAction: () => NavigationService.Instance.NavigateTo(ViewKeys.SignIn)));
 
             // ECU services
         }

@@ -9,6 +9,7 @@ using Newtonsoft.Json;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;
+using ApiService = PelsaRix.Client.Shared.Services.ApiService;
 
 namespace PelsaRix.Client.Services
 {

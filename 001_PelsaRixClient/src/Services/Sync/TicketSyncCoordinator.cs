@@ -10,6 +10,7 @@ using PelsaRix.Client.UserServices;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.DTO;
 using PelsaRix.Shared.Enums;
+using ApiService = PelsaRix.Client.Shared.Services.ApiService;
 using PelsaRix.Client.Shared.Services;
 using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Client.State;
@@ -151,7 +152,7 @@ namespace PelsaRix.Client.Services.Sync
 
             try
             {
-                var api = new ApiService(Properties.Default.JwtToken);
+                var api = new ApiService(TokenStore.GetAccessToken());
                 var url = $"{ConstantsComon.HomeApiUrl}/api/Support/sync-status";
 
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
