@@ -5,8 +5,10 @@ using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.State;
+using PelsaRix.Client.Views.Info;
 using PelsaRix.Client.Views.Menu;
 using PelsaRix.Client.Views.Shell;
+using PelsaRix.Client.Views.Tools;
 
 namespace PelsaRix.Client
 {
@@ -47,6 +49,15 @@ namespace PelsaRix.Client
             // Account
 
             // Offline tools and info pages
+            navigation.Register(ViewKeys.DtcSearch, _ => new DtcSearchPage());
+            navigation.Register(ViewKeys.EcuCloningInfo, _ => new EcuCloningInfoPage());
+            navigation.Register(ViewKeys.EcuMcuInfo, _ => new EcuMcuInfoPage());
+            navigation.Register(ViewKeys.DumpStringSearch, _ => new DumpStringPage());
+            navigation.Register(ViewKeys.HexComparator, _ => new HexComparatorPage());
+            navigation.Register(ViewKeys.Documentation, _ => new DocumentationPage());
+            navigation.Register(ViewKeys.Help, _ => new HelpPage());
+            navigation.Register(ViewKeys.About, _ => new AboutPage());
+            navigation.Register(ViewKeys.Settings, _ => new SettingsPage());
 
             // ECU services and file repositories
 
@@ -65,6 +76,12 @@ namespace PelsaRix.Client
                 PageCategory.HomeTool,
                 canNavigate: () => SessionState.IsActivated,
                 fallbackAction: () => NavigationService.Instance.NavigateTo(ViewKeys.SignIn)));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DtcSearch, Constants.MenuHome.DtcSearch, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuCloningInfo, Constants.MenuHome.CloningInfos, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuMcuInfo, Constants.MenuHome.EcuInfos, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DumpStringSearch, Constants.MenuHome.DumpStringSearcher, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.HexComparator, Constants.MenuHome.ToolsCompareEcu, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.Documentation, Constants.MenuHome.Tutorial, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
 
             // ECU services
         }

@@ -1,5 +1,3 @@
-using PelsaRix.Client.Config;
-using PelsaRix.Client.Updates;
 using PelsaRix.Shared.Constants;
 using Newtonsoft.Json.Linq;
 using System;
@@ -55,6 +53,8 @@ namespace PelsaRix.Client.Helper
                 Path.Combine(CacheFolder, "vehicles-list.json"),
                 ConstantsComon.Api.VehiclesVersionUrl,
                 ConstantsComon.Api.VehiclesDownloadUrl);
+
+            await SyncHelpAsync();
 
             AppLogger.Log("SyncAllAsync completed.");
         }

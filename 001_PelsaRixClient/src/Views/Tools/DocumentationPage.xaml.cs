@@ -1,6 +1,5 @@
 using PelsaRix.Client.AppHelper;
 using PelsaRix.Client.Helper;
-using PelsaRix.Client.Properties;
 using PelsaRix.Client.Resources.Strings;
 using PelsaRix.Client.Services;
 using Markdig;

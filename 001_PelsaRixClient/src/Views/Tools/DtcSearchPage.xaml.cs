@@ -1,6 +1,5 @@
 using PelsaRix.Client.Helper;
 using PelsaRix.Client.Models;
-using PelsaRix.Client.Properties;
 using PelsaRix.Client.Resources.Strings;
 using PelsaRix.Client.Services;
 using Newtonsoft.Json.Linq;
