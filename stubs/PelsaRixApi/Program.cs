@@ -61,6 +61,7 @@ namespace PelsaRix.StubApi
             app.MapAuthEndpoints();
             app.MapFileEndpoints();
             app.MapSupportEndpoints();
+            app.MapDataEndpoints();
             app.MapStubOnlyEndpoints();
             return app;
         }
