@@ -4,9 +4,11 @@ using PelsaRix.Client.Helper;
 using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
+using PelsaRix.Client.Shared.Services;
 using PelsaRix.Client.State;
 using PelsaRix.Client.Views.Info;
 using PelsaRix.Client.Views.Menu;
+using PelsaRix.Client.Views.ServiceRequests.Core;
 using PelsaRix.Client.Views.Shell;
 using PelsaRix.Client.Views.Tools;
 
@@ -39,6 +41,8 @@ namespace PelsaRix.Client
 
         private static void RegisterServices()
         {
+            // Service requests
+            ServiceRegistry.RegisterSingleton(() => new FileValidationService());
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -64,6 +68,10 @@ namespace PelsaRix.Client
             // Support
 
             // Service requests
+            navigation.Register(ViewKeys.CreateTicket, pageId => new CreateTicketPage(pageId as string));
+            navigation.Register(ViewKeys.RequestOriFiles, _ => new RequestEcuOriFiles());
+            navigation.Register(ViewKeys.EcuImmoOff, pageId => new EcuImmoOff(pageId as string));
+            navigation.Register(ViewKeys.EcuOtpClone, pageId => new EcuOtpClone(pageId as string));
         }
 
         private static void RegisterTools()
@@ -84,6 +92,14 @@ namespace PelsaRix.Client
             ToolRegistry.Register(new ToolDefinition(ViewKeys.Documentation, Constants.MenuHome.Tutorial, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
 
             // ECU services
+
+            // Service requests: the title is the page id
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.CreateTicket, Constants.MenuEcu.NewTicket, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService, navigationParameter: Constants.MenuEcu.NewTicket));
+            foreach (var immoOff in new[] { Constants.MenuEcu.Simos18Off, Constants.MenuEcu.Pcr21Off, Constants.MenuEcu.Md1ImmoOff })
+            {
+                ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuImmoOff, immoOff, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService, navigationParameter: immoOff));
+            }
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuOtpClone, Constants.MenuEcu.EcuCloning, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService, navigationParameter: Constants.MenuEcu.EcuCloning));
         }
     }
 }

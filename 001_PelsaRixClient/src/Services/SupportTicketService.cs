@@ -1,5 +1,4 @@
 using PelsaRix.Client.Shared.Services;
-using PelsaRix.Client.UserServices.Properties;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -25,7 +24,7 @@ namespace PelsaRix.Client.Services
             CancellationToken cancellationToken = default)
         {
             // Create backend API Service with JWT Token
-            var api = new ApiService(Settings.Default.JwtToken);
+            var api = new ApiService(TokenStore.GetAccessToken());
 
             // Add a 120-second timeout so the UI never freezes indefinitely
             using (var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))

@@ -134,6 +134,15 @@ namespace PelsaRix.Client.Shared.Services
             }, HttpCompletionOption.ResponseContentRead, cancellationToken);
         }
 
+        /// <summary>
+        /// Sends the request that buildRequest makes; a 401 builds it again for the one retry, so
+        /// content that is written only once (an upload reporting progress) is made fresh.
+        /// </summary>
+        public Task<HttpResponseMessage> SendWithRefreshAsync(Func<HttpRequestMessage> buildRequest, CancellationToken cancellationToken)
+        {
+            return SendCoreAsync(buildRequest, HttpCompletionOption.ResponseContentRead, cancellationToken);
+        }
+
         private async Task<HttpResponseMessage> SendCoreAsync(Func<HttpRequestMessage> buildRequest, HttpCompletionOption completionOption, CancellationToken cancellationToken)
         {
             var response = await SendOnceAsync(buildRequest(), completionOption, cancellationToken);

@@ -160,7 +160,7 @@ namespace PelsaRix.Client.ViewModels.Support
         {
             try
             {
-                var token = Properties.Default.JwtToken;
+                var token = TokenStore.GetAccessToken();
                 if (string.IsNullOrEmpty(token))
                     return string.Empty;
 
@@ -196,6 +196,74 @@ namespace PelsaRix.Client.ViewModels.Support
         protected virtual void OnPropertyChanged(string propertyName)
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
+        }
+
+        /// <summary>
+        /// Uploads with progress for the service-request pages (one refresh on 401).
+        /// </summary>
+        protected ProgressHttpClient ApiClient { get; } = new ProgressHttpClient(new HttpClient { Timeout = TimeSpan.FromSeconds(120) });
+
+        /// <summary>
+        /// A path counts as a file once one is chosen; whether it still exists is checked by the
+        /// file validation before sending.
+        /// </summary>
+        protected static bool HasFile(string path) => !string.IsNullOrWhiteSpace(path);
+
+        /// <summary>
+        /// Raises or clears the busy flag; while busy the loading overlay shows the progress bar
+        /// with the message, without a cancel button.
+        /// </summary>
+        protected void SetBusy(bool busy, string message = null)
+        {
+            _isBusy = busy;
+            if (busy)
+                LoadingOverlay?.ShowUploadProgress(message ?? string.Empty, allowCancel: false);
+            else
+                LoadingOverlay?.Hide();
+        }
+
+        /// <summary>
+        /// The session's access token, the only token the program has. Empty when there is none,
+        /// never an exception.
+        /// </summary>
+        protected System.Threading.Tasks.Task<string> GetFirebaseTokenSafeAsync()
+        {
+            try
+            {
+                return System.Threading.Tasks.Task.FromResult(TokenStore.GetAccessToken() ?? string.Empty);
+            }
+            catch (Exception ex)
+            {
+                AppLogger.LogError("SupportBaseViewModel.GetFirebaseTokenSafeAsync", ex);
+                return System.Threading.Tasks.Task.FromResult(string.Empty);
+            }
+        }
+
+        /// <summary>
+        /// True for a 401 that the refresh could not cure: the session is marked expired and the
+        /// session-expired dialog shown. The caller then leaves for sign-in.
+        /// </summary>
+        protected System.Threading.Tasks.Task<bool> HandleSessionExpiredAsync(HttpResponseMessage response)
+        {
+            if (!TryMarkSessionExpired(response))
+                return System.Threading.Tasks.Task.FromResult(false);
+
+            PelsaRix.Client.AppHelper.MessageBoxHelper.ShowSessionExpired();
+            return System.Threading.Tasks.Task.FromResult(true);
+        }
+
+        /// <summary>
+        /// Logs the failure and shows the message with its reason in plain words. A cancellation
+        /// by leaving the page shows nothing.
+        /// </summary>
+        protected void ShowUiError(string message, Exception ex)
+        {
+            AppLogger.LogError(GetType().Name, ex);
+            var reason = SupportErrorHelper.GetUserFriendlyMessage(ex, PageToken);
+            if (reason == null)
+                return;
+
+            PelsaRix.Client.AppHelper.MessageBoxHelper.ErrorShow(message + "\n" + reason);
         }
     }
 }

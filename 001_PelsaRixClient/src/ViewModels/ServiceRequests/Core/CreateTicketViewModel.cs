@@ -1,7 +1,7 @@
 using PelsaRix.Client.AppHelper;
 using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
-using PelsaRix.Client.Models.Constants;
+using static PelsaRix.Client.Models.Constants;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.Shared.ViewModels;
 using PelsaRix.Client.ViewModels.Support;
@@ -486,7 +486,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 // instead of showing the generic create error.
                 if (await HandleSessionExpiredAsync(response))
                 {
-                    PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(PageName.SignIn);
+                    PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(ViewKeys.SignIn);
                     return;
                 }
 
@@ -498,17 +498,18 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                     // exactly "success". A body of "null" or one without Status counts as failure.
                     if (result?.Status == "success")
                     {
-                        MessageBoxHelper.ShowInformation(Shared.Resources.Strings.Strings.TicketSuccess);
-                        PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(PageName.EcuServicesMenu);
+                        MessageBoxHelper.ShowInfo(Shared.Resources.Strings.Strings.TicketSuccess);
+                        TicketListViewModel.Invalidate();
+                        PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(ViewKeys.EcuServicesMenu);
                     }
                     else
                     {
-                        MessageBoxHelper.ShowError(PelsaRix.Client.Resources.Strings.Strings.CreateError);
+                        MessageBoxHelper.ErrorShow(PelsaRix.Client.Resources.Strings.Strings.CreateError);
                     }
                 }
                 else
                 {
-                    MessageBoxHelper.ShowError(PelsaRix.Client.Resources.Strings.Strings.CreateError);
+                    MessageBoxHelper.ErrorShow(PelsaRix.Client.Resources.Strings.Strings.CreateError);
                 }
             }
             catch (Exception ex)
@@ -531,7 +532,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
         {
             // An expired session sends the user to sign-in instead of back to the ECU services
             // menu.
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? PageName.SignIn : PageName.EcuServicesMenu);
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu);
         }
 
         #endregion Navigation

@@ -407,6 +407,8 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
 
         private async void RequestOriFile()
         {
+            if (!ValidateInputs()) return;
+
             // One plain-text block with one labelled line per field, then a blank line, then the
             // free text. A null value interpolates as empty, leaving the label with nothing after
             // it.
@@ -459,7 +461,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
             var httpClient = new ProgressHttpClient(new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(120),
-                DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", Properties.Default.JwtToken) }
+                DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", TokenStore.GetAccessToken()) }
             });
 
             string url = ConstantsComon.HomeApiUrl + "/api/Support/upload-ticket";
@@ -540,7 +542,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 ecuMessage,
                 ConstantsComon.Api.SupportApiUrlUploadFile3,
                 new List<string> { "ORI File Request" },
-                pageToken: PageToken
+                cancellationToken: PageToken
             );
 
             // The finally block disposes the response on every path, including the early return

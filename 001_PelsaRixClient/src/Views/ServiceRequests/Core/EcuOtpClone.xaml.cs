@@ -18,39 +18,11 @@ using PelsaRix.Client.ViewModels.ServiceRequests.Core;
 
 namespace PelsaRix.Client.Views.ServiceRequests.Core
 {
-	public class EcuOtpClone : UserControl, IComponentConnector
+	public partial class EcuOtpClone : UserControl
 	{
 		private readonly EcuServiceRequestViewModel _viewModel;
 
 		private static readonly SolidColorBrush HighlightBrush;
-
-		internal Grid MainContent;
-
-		internal LoadingOverlay LoadingOverlayControl;
-
-		internal ComboBox EcuList;
-
-		internal Border OldEepDropBorder;
-
-		internal TextBox OldEepPathTxt;
-
-		internal Border OldFlsDropBorder;
-
-		internal TextBox OldFlsPathTxt;
-
-		internal Border NewEepDropBorder;
-
-		internal TextBox NewEepPathTxt;
-
-		internal Border NewFlsDropBorder;
-
-		internal TextBox NewFlsPathTxt;
-
-		internal Button SendBtn;
-
-		internal Button BackBtn;
-
-		private bool _contentLoaded;
 
 		public EcuOtpClone(string PageId)
 		{
@@ -204,89 +176,6 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 			{
 				_viewModel.NewFlashTxt = path;
 			}, "NewFlsDrop");
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/servicerequests/core/ecuotpclone.xaml", UriKind.Relative);
-				Application.LoadComponent(this, resourceLocator);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		internal Delegate _CreateDelegate(Type delegateType, string handler)
-		{
-			return Delegate.CreateDelegate(delegateType, this, handler);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				MainContent = (Grid)target;
-				break;
-			case 2:
-				LoadingOverlayControl = (LoadingOverlay)target;
-				break;
-			case 3:
-				EcuList = (ComboBox)target;
-				break;
-			case 4:
-				OldEepDropBorder = (Border)target;
-				OldEepDropBorder.PreviewDragOver += OldEepDrop_DragOver;
-				OldEepDropBorder.PreviewDragLeave += OldEepDrop_DragLeave;
-				OldEepDropBorder.PreviewDrop += OldEepDrop_Drop;
-				break;
-			case 5:
-				OldEepPathTxt = (TextBox)target;
-				break;
-			case 6:
-				OldFlsDropBorder = (Border)target;
-				OldFlsDropBorder.PreviewDragOver += OldFlsDrop_DragOver;
-				OldFlsDropBorder.PreviewDragLeave += OldFlsDrop_DragLeave;
-				OldFlsDropBorder.PreviewDrop += OldFlsDrop_Drop;
-				break;
-			case 7:
-				OldFlsPathTxt = (TextBox)target;
-				break;
-			case 8:
-				NewEepDropBorder = (Border)target;
-				NewEepDropBorder.PreviewDragOver += NewEepDrop_DragOver;
-				NewEepDropBorder.PreviewDragLeave += NewEepDrop_DragLeave;
-				NewEepDropBorder.PreviewDrop += NewEepDrop_Drop;
-				break;
-			case 9:
-				NewEepPathTxt = (TextBox)target;
-				break;
-			case 10:
-				NewFlsDropBorder = (Border)target;
-				NewFlsDropBorder.PreviewDragOver += NewFlsDrop_DragOver;
-				NewFlsDropBorder.PreviewDragLeave += NewFlsDrop_DragLeave;
-				NewFlsDropBorder.PreviewDrop += NewFlsDrop_Drop;
-				break;
-			case 11:
-				NewFlsPathTxt = (TextBox)target;
-				break;
-			case 12:
-				SendBtn = (Button)target;
-				break;
-			case 13:
-				BackBtn = (Button)target;
-				break;
-			default:
-				_contentLoaded = true;
-				break;
-			}
 		}
 
 		static EcuOtpClone()

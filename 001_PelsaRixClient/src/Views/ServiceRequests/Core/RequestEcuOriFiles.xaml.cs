@@ -20,21 +20,9 @@ using Strings = PelsaRix.Client.Resources.Strings.Strings;
 
 namespace PelsaRix.Client.Views.ServiceRequests.Core
 {
-	public class RequestEcuOriFiles : UserControl, IComponentConnector
+	public partial class RequestEcuOriFiles : UserControl
 	{
 		private readonly RequestEcuOriFilesViewModel _viewModel;
-
-		internal Grid MainContent;
-
-		internal Border ModFileDropBorder;
-
-		internal Button ModFileBtn;
-
-		internal Button BackBtn;
-
-		internal LoadingOverlay LoadingOverlayControl;
-
-		private bool _contentLoaded;
 
 		public RequestEcuOriFiles()
 		{
@@ -158,57 +146,6 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 			{
 				AppLogger.LogError("ModFileDrop_Drop", ex);
 				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/servicerequests/core/requestecuorifiles.xaml", UriKind.Relative);
-				Application.LoadComponent(this, resourceLocator);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		internal Delegate _CreateDelegate(Type delegateType, string handler)
-		{
-			return Delegate.CreateDelegate(delegateType, this, handler);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				MainContent = (Grid)target;
-				break;
-			case 2:
-				ModFileDropBorder = (Border)target;
-				ModFileDropBorder.PreviewDrop += ModFileDrop_Drop;
-				ModFileDropBorder.PreviewDragOver += ModFileDrop_DragOver;
-				ModFileDropBorder.PreviewDragLeave += ModFileDrop_DragLeave;
-				break;
-			case 3:
-				ModFileBtn = (Button)target;
-				ModFileBtn.Click += BrowseModFile_Click;
-				break;
-			case 4:
-				BackBtn = (Button)target;
-				break;
-			case 5:
-				LoadingOverlayControl = (LoadingOverlay)target;
-				break;
-			default:
-				_contentLoaded = true;
-				break;
 			}
 		}
 	}
