@@ -51,6 +51,9 @@ namespace PelsaRix.Client
             // ECU services and file repositories
 
             // Support
+            navigation.Register(ViewKeys.TicketList, _ => new Views.Support.TicketListPage());
+            navigation.Register(ViewKeys.TicketDetail, ticketId => new Views.Support.TicketDetailPage((int)ticketId));
+            navigation.Register(ViewKeys.MyBalance, _ => new Views.Support.MyBalancePage());
 
             // Service requests
         }

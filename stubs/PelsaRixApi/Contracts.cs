@@ -13,20 +13,17 @@ using PelsaRix.Shared.Models;
 namespace PelsaRix.StubApi
 {
     // The contract classes of PelsaRix.Shared hold only the members the client code reads. The
-    // answers below use them, and where the screens need more (message text, ticket subject,
-    // transaction amounts, paging flags) a class of this file derives from the contract class and
-    // adds those fields under their own JSON names.
+    // answers below use them, and where a real server would send more (ticket files, message
+    // counts, transaction types, paging flags) a class of this file derives from the contract
+    // class and adds those fields under their own JSON names.
 
     public class TicketDto : TicketViewModel
     {
-        public string Title { get; set; }
-        public string Description { get; set; }
         public List<string> Operations { get; set; }
         public string ClientFileName { get; set; }
         public long? ClientFileSize { get; set; }
         public List<TicketFileDto> ClientFiles { get; set; }
         public int MessageCount { get; set; }
-        public DateTime CreatedAt { get; set; }
         public DateTime UpdatedAt { get; set; }
     }
 
@@ -40,16 +37,11 @@ namespace PelsaRix.StubApi
     public class TicketMessageDto : TicketMessageViewModel
     {
         public int TicketId { get; set; }
-        public string Content { get; set; }
-        public string SenderName { get; set; }
     }
 
     public class TicketEcuInfoDto : TicketEcuInfoViewModel
     {
-        public string VehicleModel { get; set; }
         public string EngineType { get; set; }
-        public string EcuBrand { get; set; }
-        public string EcuModel { get; set; }
         public string HwVersion { get; set; }
         public string SwVersion { get; set; }
         public string SwUpgrade { get; set; }
@@ -60,17 +52,12 @@ namespace PelsaRix.StubApi
     public class TicketOperationDto : TicketOperationViewModel
     {
         public int Id { get; set; }
-        public string Name { get; set; }
     }
 
     public class CreditTransactionDto : CreditTransactionViewModel
     {
         public int Id { get; set; }
-        public decimal Amount { get; set; }
-        public decimal BalanceAfter { get; set; }
         public string Type { get; set; }
-        public string Description { get; set; }
-        public DateTime CreatedAt { get; set; }
     }
 
     public class PageDto<T> : PaginatedResponse<T>

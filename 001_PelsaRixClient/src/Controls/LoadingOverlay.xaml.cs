@@ -181,6 +181,22 @@ namespace PelsaRix.Client.Controls
             });
         }
 
+        /// <summary>
+        /// Shows the overlay with a progress bar; with showCancel the cancel button calls onCancel.
+        /// </summary>
+        public void Show(string message, bool showCancel = false, Action onCancel = null)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                IsActive = true;
+                IsIndeterminate = false;
+                Message = message;
+                SecondaryMessage = string.Empty;
+                ProgressValue = 0;
+                CancelCommand = showCancel ? new PelsaRix.Client.Shared.ViewModels.RelayCommand(() => onCancel?.Invoke()) : null;
+            });
+        }
+
         public void ShowUploadProgress(string message = "Uploading file...", bool allowCancel = true)
         {
             // The source is created before the UI update, so GetCancellationToken returns a live

@@ -1,5 +1,4 @@
 using PelsaRix.Client.Shared.Services;
-using PelsaRix.Client.UserServices.Properties;
 using System;
 using System.Collections.Generic;
 using System.Net.Http;
@@ -22,13 +21,13 @@ namespace PelsaRix.Client.Services
             string message,
             string apiUrl,
             List<string> operations = null,
-            CancellationToken cancellationToken = default)
+            CancellationToken pageToken = default)
         {
             // Create backend API Service with JWT Token
-            var api = new ApiService(Settings.Default.JwtToken);
+            var api = new ApiService(TokenStore.GetAccessToken());
 
             // Add a 120-second timeout so the UI never freezes indefinitely
-            using (var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (var timeoutCts = CancellationTokenSource.CreateLinkedTokenSource(pageToken))
             {
                 // The linked source cancels when the caller's token does or after 120 seconds,
                 // whichever comes first.

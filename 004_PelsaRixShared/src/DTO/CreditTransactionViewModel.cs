@@ -1,3 +1,5 @@
+using System;
+
 namespace PelsaRix.Shared.DTO
 {
     /// <summary>
@@ -5,5 +7,9 @@ namespace PelsaRix.Shared.DTO
     /// </summary>
     public class CreditTransactionViewModel
     {
+        public DateTime CreatedAt { get; set; }
+        public string Description { get; set; }
+        public decimal Amount { get; set; }
+        public decimal BalanceAfter { get; set; }
     }
 }

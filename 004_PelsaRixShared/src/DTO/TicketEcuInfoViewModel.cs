@@ -6,5 +6,8 @@ namespace PelsaRix.Shared.DTO
     public class TicketEcuInfoViewModel
     {
         public string VehicleBrand { get; set; }
+        public string VehicleModel { get; set; }
+        public string EcuBrand { get; set; }
+        public string EcuModel { get; set; }
     }
 }

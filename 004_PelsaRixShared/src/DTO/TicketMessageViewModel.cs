@@ -8,6 +8,8 @@ namespace PelsaRix.Shared.DTO
         public int Id { get; set; }
         public bool IsFromAdmin { get; set; }
         public bool IsInternal { get; set; }
+        public string SenderName { get; set; }
+        public string Content { get; set; }
         public string CreatedAt { get; set; }
 
         /// <summary>

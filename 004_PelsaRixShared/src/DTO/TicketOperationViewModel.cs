@@ -5,5 +5,6 @@ namespace PelsaRix.Shared.DTO
     /// </summary>
     public class TicketOperationViewModel
     {
+        public string Name { get; set; }
     }
 }

@@ -1,3 +1,4 @@
+using System;
 using PelsaRix.Shared.Enums;
 
 namespace PelsaRix.Shared.DTO
@@ -8,7 +9,10 @@ namespace PelsaRix.Shared.DTO
     public class TicketViewModel
     {
         public int Id { get; set; }
+        public string Title { get; set; }
+        public string Description { get; set; }
         public string ProductName { get; set; }
+        public DateTime CreatedAt { get; set; }
         public TicketStatus Status { get; set; }
         public bool? IsInProgress { get; set; }
 

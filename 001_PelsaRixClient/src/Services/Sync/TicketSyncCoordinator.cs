@@ -77,6 +77,9 @@ namespace PelsaRix.Client.Services.Sync
         public void Start()
         {
             if (!SessionState.IsActivated) return;
+            // Start follows every sign-in: a shared ticket list left marked expired by the
+            // previous session is dropped, so the next visit builds a fresh one.
+            TicketListViewModel.Invalidate();
             if (!_timer.IsEnabled)
             {
                 _timer.Start();
@@ -289,6 +292,20 @@ namespace PelsaRix.Client.Services.Sync
             }
 
             SyncCompleted?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>
+        /// The client closed a ticket itself: the snapshot takes the new status, so the next sync
+        /// raises no alert for it, and listeners reload so no cached list still shows it open.
+        /// </summary>
+        public void PostTicketClosed(int ticketId, string productName)
+        {
+            if (_snapshot.TryGetValue(ticketId, out var item))
+            {
+                item.Status = TicketStatus.Closed;
+            }
+            AppLogger.Log($"TicketSyncCoordinator: ticket {ticketId} ({productName}) closed by the client.");
+            TicketChanged?.Invoke(this, new TicketChangedEventArgs(ticketId, TicketChangeType.StatusChanged));
         }
 
         /// <summary>

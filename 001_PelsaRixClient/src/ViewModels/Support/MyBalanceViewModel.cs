@@ -9,7 +9,7 @@ using PelsaRix.Client.Services;
 using PelsaRix.Shared.DTO;
 using PelsaRix.Client.Shared.Services;
 using PelsaRix.Client.Shared.ViewModels;
-using PelsaRix.Client.UserServices;
+using ApiService = PelsaRix.Client.Shared.Services.ApiService;
 using PelsaRix.Shared.Constants;
 using Newtonsoft.Json;
 
@@ -193,7 +193,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 // state.
                 IsOffline = false;
 
-                var apiService = new ApiService(Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
 
                 // Phase 1 — Balance (30s timeout)
                 var balanceUrl = ConstantsComon.HomeApiUrl + "/api/Credit/balance";
@@ -307,7 +307,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 AppLogger.Log(string.Format("MyBalance: navigating to page {0}.", _currentPage));
                 _isBusy = true;
                 IsLoading = true;
-                var apiService = new ApiService(Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 await LoadTransactionsAsync(apiService);
                 AppLogger.Log(string.Format("MyBalance: page {0} loaded.", _currentPage));
             }
@@ -349,7 +349,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 AppLogger.Log(string.Format("MyBalance: navigating to page {0}.", _currentPage));
                 _isBusy = true;
                 IsLoading = true;
-                var apiService = new ApiService(Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 await LoadTransactionsAsync(apiService);
                 AppLogger.Log(string.Format("MyBalance: page {0} loaded.", _currentPage));
             }

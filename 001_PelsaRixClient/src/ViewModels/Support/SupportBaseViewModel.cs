@@ -39,6 +39,10 @@ namespace PelsaRix.Client.ViewModels.Support
         private bool _isSessionExpired = SessionExpiredHandler.IsSessionExpired;
         private LoadingOverlay _loadingOverlay;
         private CancellationTokenSource _pageCts = new CancellationTokenSource();
+        /// <summary>
+        /// One guarded operation (such as a download) at a time per page.
+        /// </summary>
+        protected readonly SemaphoreSlim _operationLock = new SemaphoreSlim(1, 1);
 
         protected bool _isBusy
         {
@@ -160,7 +164,7 @@ namespace PelsaRix.Client.ViewModels.Support
         {
             try
             {
-                var token = Properties.Default.JwtToken;
+                var token = TokenStore.GetAccessToken();
                 if (string.IsNullOrEmpty(token))
                     return string.Empty;
 

@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 using PelsaRix.Client.Resources.Strings;
 
 namespace PelsaRix.Client.ViewModels.Support
@@ -427,6 +428,35 @@ namespace PelsaRix.Client.ViewModels.Support
                 return invEx.Message;
 
             return GenericMessage;
+        }
+
+        /// <summary>
+        /// The "message" (else "detail", "title" or "error") of a JSON error body. An empty or
+        /// non-JSON body, or one without such a field, gives the fallback.
+        /// </summary>
+        public static async Task<string> ExtractServerDetailsAsync(HttpResponseMessage response, string fallback)
+        {
+            try
+            {
+                var body = response?.Content == null ? null : await response.Content.ReadAsStringAsync();
+                if (string.IsNullOrWhiteSpace(body))
+                    return fallback;
+
+                if (JToken.Parse(body) is JObject json)
+                {
+                    foreach (var field in new[] { "message", "detail", "title", "error" })
+                    {
+                        var value = json.GetValue(field, StringComparison.OrdinalIgnoreCase)?.ToString();
+                        if (!string.IsNullOrWhiteSpace(value))
+                            return value;
+                    }
+                }
+            }
+            catch (Exception)
+            {
+                // Unparsable text falls through to the fallback.
+            }
+            return fallback;
         }
 
         public static string GetResponseMessage(HttpResponseMessage response, string serverMessage)

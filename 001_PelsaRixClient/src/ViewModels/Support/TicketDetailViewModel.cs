@@ -3,7 +3,8 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 
 using PelsaRix.Client.Helper;
-using PelsaRix.Client.Interfaces;
+using PelsaRix.Client.Views.Dialogs;
+using ApiService = PelsaRix.Client.Shared.Services.ApiService;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.Services.Sync;
@@ -366,7 +367,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 UpdateUIOnDownloadStart();
                 // The token is read from settings on each call, so a token refreshed elsewhere is
                 // picked up.
-                var apiService = new ApiService(UserServices.Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 // ResponseHeadersRead returns once the headers arrive, so the body streams to disk
                 // without being buffered in memory first.
                 var response = await apiService.GetClient().GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
@@ -526,7 +527,7 @@ namespace PelsaRix.Client.ViewModels.Support
             // Events for other tickets, and change types not listed below, are ignored.
             if (e.TicketId == _ticketId)
             {
-                if (e.ChangeType == TicketChangeType.AdminReply ||
+                if (e.ChangeType == TicketChangeType.NewAdminReply ||
                     e.ChangeType == TicketChangeType.StatusChanged ||
                     e.ChangeType == TicketChangeType.SilentUpdate)
                 {
@@ -560,7 +561,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
             try
             {
-                var apiService = new ApiService(UserServices.Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 string url = $"{ConstantsComon.HomeApiUrl}/api/Support/tickets/{_ticketId}";
                 string json;
                 // Background refreshes get 20s, shorter than the 30s of an explicit load.
@@ -635,7 +636,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 // 🔥 Step 1: ปิด offline mode ก่อน load (ให้เห็น loading indicator)
                 IsOffline = false;
 
-                var apiService = new ApiService(UserServices.Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
 
                 // Load ticket info
                 // 🔥 API requirement timeout 30s for momentum API calls
@@ -781,7 +782,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 var description = (ReplyText ?? "").Trim();
                 IsLoading = true;
 
-                var apiService = new ApiService(UserServices.Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 string url = $"{ConstantsComon.HomeApiUrl}/api/Support/tickets/{_ticketId}/reply";
 
                 string replyContent = description;
@@ -826,7 +827,9 @@ namespace PelsaRix.Client.ViewModels.Support
                     AppLogger.Log($"SupportMsg: Ticket reply successful for ticket {_ticketId}.");
                     CustomMessageBox.ShowSuccessToastThreadSafe("Reply Sent", "Your reply has been delivered successfully.");
 
-                    // Silently reload data immediately
+                    // Silently reload data immediately; the send's loading state ends first, as
+                    // the reload skips while the page is loading.
+                    IsLoading = false;
                     await ReloadSilentlyAsync();
                 }
                 else
@@ -877,7 +880,7 @@ namespace PelsaRix.Client.ViewModels.Support
                     return;
 
                 IsLoading = true;
-                var apiService = new ApiService(UserServices.Properties.Default.JwtToken);
+                var apiService = new ApiService(TokenStore.GetAccessToken());
                 string url = $"{ConstantsComon.HomeApiUrl}/api/Support/tickets/{_ticketId}/close";
 
                 {

@@ -1,10 +1,10 @@
 using PelsaRix.Client.Helper;
-using PelsaRix.Client.Models.Constants;
+using static PelsaRix.Client.Models.Constants;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.Services.Sync;
 using PelsaRix.Client.Shared.Services;
 using PelsaRix.Client.Shared.ViewModels;
-using PelsaRix.Client.UserServices.Properties;
+using ApiService = PelsaRix.Client.Shared.Services.ApiService;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.DTO;
 using Newtonsoft.Json;
@@ -349,7 +349,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 // The token is read on each call, so a token replaced in settings takes effect at
                 // once.
-                string jwToken = Settings.Default.JwtToken;
+                string jwToken = TokenStore.GetAccessToken();
                 var api = new ApiService(jwToken);
 
                 // Example: page 3 requests "?page=3&pageSize=50".
@@ -429,7 +429,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
             try
             {
-                string jwToken = Settings.Default.JwtToken;
+                string jwToken = TokenStore.GetAccessToken();
                 var api = new ApiService(jwToken);
 
                 string url = $"{ConstantsComon.Api.TicketApi}?page={CurrentPage}&pageSize={PageSize}";
@@ -474,7 +474,7 @@ namespace PelsaRix.Client.ViewModels.Support
         {
             try
             {
-                string jwToken = Settings.Default.JwtToken;
+                string jwToken = TokenStore.GetAccessToken();
                 var api = new ApiService(jwToken);
 
                 // The balance comes from the home API base, not the ticket API.

@@ -185,6 +185,29 @@ namespace PelsaRix.Client.Views.Dialogs
             }
         }
 
+        /// <summary>
+        /// The ThreadSafe methods may be called from any thread: the dialog is shown on the UI
+        /// thread through MessageBoxHelper (owner window, session-expiry suppression).
+        /// </summary>
+        private static MessageBoxResult ShowOnUiThread(string message, string title, MessageBoxImage icon, MessageBoxButton buttons)
+        {
+            var dispatcher = Application.Current?.Dispatcher;
+            if (dispatcher == null || dispatcher.CheckAccess())
+                return AppHelper.MessageBoxHelper.ShowDialog(message, title, icon, buttons);
+
+            return dispatcher.Invoke(() => AppHelper.MessageBoxHelper.ShowDialog(message, title, icon, buttons));
+        }
+
+        public static void ShowSuccessToastThreadSafe(string title, string message) => ShowOnUiThread(message, title, MessageBoxImage.Information, MessageBoxButton.OK);
+
+        public static void ShowInfoToastThreadSafe(string title, string message) => ShowOnUiThread(message, title, MessageBoxImage.Information, MessageBoxButton.OK);
+
+        public static void ShowErrorThreadSafe(string message, string title) => ShowOnUiThread(message, title, MessageBoxImage.Error, MessageBoxButton.OK);
+
+        public static void ShowWarningThreadSafe(string message, string title) => ShowOnUiThread(message, title, MessageBoxImage.Warning, MessageBoxButton.OK);
+
+        public static bool ShowConfirmationThreadSafe(string message, string title) => ShowOnUiThread(message, title, MessageBoxImage.Question, MessageBoxButton.YesNo) == MessageBoxResult.Yes;
+
         private void OK_Click(object sender, RoutedEventArgs e) => CloseWithResult(MessageBoxResult.OK);
 
         private void Yes_Click(object sender, RoutedEventArgs e) => CloseWithResult(MessageBoxResult.Yes);
