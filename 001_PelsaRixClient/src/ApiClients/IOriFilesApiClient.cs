@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
 using PelsaRix.Client.Models;
+using OriFileSearchRequest = PelsaRix.Client.Models.OriFileSearchRequest;
 
 namespace PelsaRix.Client.ApiClients
 {

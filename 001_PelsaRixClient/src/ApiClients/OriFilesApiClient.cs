@@ -227,7 +227,7 @@ namespace PelsaRix.Client.ApiClients
                 // Stage 3: Commit atomic file move
                 context.Progress?.Report(new DownloadProgress(
                     stage: DownloadStage.Finalizing,
-                    bytesReceived: 0,
+                    bytesProcessed: 0,
                     totalBytes: 0,
                     bytesPerSecond: 0,
                     estimatedTimeRemaining: null));

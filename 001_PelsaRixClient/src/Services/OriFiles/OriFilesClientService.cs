@@ -11,6 +11,7 @@ using PelsaRix.Client.Shared.Services;
 using PelsaRix.Shared.Domain.OriFiles.DTO;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using OriFileSearchRequest = PelsaRix.Shared.Domain.OriFiles.DTO.OriFileSearchRequest;
 
 namespace PelsaRix.Client.Services.OriFiles
 {
@@ -29,7 +30,7 @@ namespace PelsaRix.Client.Services.OriFiles
 
         public OriFilesClientService()
         {
-            _jwtToken = PelsaRix.Client.UserServices.Properties.Default.JwtToken;
+            _jwtToken = TokenStore.GetAccessToken();
             _apiService = new ApiService(_jwtToken);
             _refreshApiService = new ApiService(_jwtToken);
         }

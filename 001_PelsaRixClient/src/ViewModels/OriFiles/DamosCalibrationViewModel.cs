@@ -7,18 +7,16 @@ using System.Threading.Tasks;
 using System.Windows.Input;
 using PelsaRix.Client.ApiClients;
 using PelsaRix.Client.AppHelper;
-using PelsaRix.Client.Constants;
 using PelsaRix.Client.Helper;
 using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
-using PelsaRix.Client.Services.DownloadFilesForClient;
 using PelsaRix.Client.Services.OriFiles;
 using PelsaRix.Client.Services.Search;
 using PelsaRix.Client.Shared.ViewModels;
-using PelsaRix.Client.Utilities;
 using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Shared.Services;
+using OriFileSearchRequest = PelsaRix.Shared.Domain.OriFiles.DTO.OriFileSearchRequest;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Domain.OriFiles.DTO;
 
@@ -425,7 +423,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                 {
                     // Bytes are converted to megabytes by dividing by 1024 twice, so 3,145,728
                     // bytes/s shows as "3.00 MB/s".
-                    var speedMb = CurrentDownloadProgress.BytesPerSecond / 1024 / 1024;
+                    var speedMb = CurrentDownloadProgress.BytesPerSecond / 1024d / 1024d;
                     var speedStr = $"{speedMb:0.00} MB/s";
                     // The format uses the minutes component of the TimeSpan, so 1 h 05 min 03 s
                     // shows as "05:03". Without an estimate, the text is "--:--".

@@ -7,7 +7,6 @@ using PelsaRix.Client.ApiClients;
 using PelsaRix.Client.AppHelper;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
-using PelsaRix.Client.Utilities;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Domain.OriFiles.DTO;
 

@@ -18,6 +18,7 @@ using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Domain.OriFiles.DTO;
 using PelsaRix.Client.Infrastructure;
 using PelsaRix.Shared.Services;
+using OriFileSearchRequest = PelsaRix.Shared.Domain.OriFiles.DTO.OriFileSearchRequest;
 
 namespace PelsaRix.Client.ViewModels.OriFiles
 {

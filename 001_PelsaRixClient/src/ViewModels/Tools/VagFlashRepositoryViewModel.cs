@@ -698,7 +698,7 @@ namespace PelsaRix.Client.ViewModels.Tools
 
                     // The Initializing stage is set before the overlay is shown, so it opens
                     // indeterminate with "Initializing...".
-                    CurrentDownloadProgress = new DownloadProgress(DownloadStage.Initializing, 0, 0);
+                    CurrentDownloadProgress = new DownloadProgress(DownloadStage.Initializing, 0, 0, 0, null);
                     IsDownloadOverlayVisible = true;
 
                     await _apiClient.DownloadAsync(item.FileId, dialog.FileName, context);

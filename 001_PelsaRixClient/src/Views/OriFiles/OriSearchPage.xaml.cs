@@ -16,15 +16,9 @@ using System.Windows.Data;
 
 namespace PelsaRix.Client.Views.OriFiles
 {
-	public class OriSearchPage : UserControl, IComponentConnector
+	public partial class OriSearchPage : UserControl, IComponentConnector
 	{
 		private readonly OriSearchViewModel _viewModel;
-
-		internal Grid MainContent;
-
-		internal Button BackBtn;
-
-		private bool _contentLoaded;
 
 		public OriSearchPage()
 		{
@@ -74,44 +68,6 @@ namespace PelsaRix.Client.Views.OriFiles
 					list.Add(item);
 				}
 				FindOverlays(child, list);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		public void InitializeComponent()
-		{
-			if (!_contentLoaded)
-			{
-				_contentLoaded = true;
-				Uri resourceLocator = new Uri("/PelsaRix.Client;component/views/orifiles/orisearchpage.xaml", UriKind.Relative);
-				Application.LoadComponent(this, resourceLocator);
-			}
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		internal Delegate _CreateDelegate(Type delegateType, string handler)
-		{
-			return Delegate.CreateDelegate(delegateType, this, handler);
-		}
-
-		[DebuggerNonUserCode]
-		[GeneratedCode("PresentationBuildTasks", "10.0.10.0")]
-		[EditorBrowsable(EditorBrowsableState.Never)]
-		void IComponentConnector.Connect(int connectionId, object target)
-		{
-			switch (connectionId)
-			{
-			case 1:
-				MainContent = (Grid)target;
-				break;
-			case 2:
-				BackBtn = (Button)target;
-				break;
-			default:
-				_contentLoaded = true;
-				break;
 			}
 		}
 	}
