@@ -37,6 +37,9 @@ namespace PelsaRix.Client
 
         private static void RegisterServices()
         {
+            // ECU services and file repositories
+            // A factory, not a singleton: each page reads the vehicle list as the data sync last left it.
+            ServiceRegistry.Register(() => new PelsaRix.Shared.Services.VehicleDataService());
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -49,6 +52,11 @@ namespace PelsaRix.Client
             // Offline tools and info pages
 
             // ECU services and file repositories
+            navigation.Register(ViewKeys.EcuServicesMenu, _ => new EcuServicesMenuPage(Constants.EcuServicesMenuPageId));
+            navigation.Register(ViewKeys.OriFiles, _ => new Views.OriFiles.OriSearchPage());
+            navigation.Register(ViewKeys.DamosCalibration, _ => new Views.OriFiles.DamosCalibrationPage());
+            navigation.Register(ViewKeys.VagFlashRepository, _ => new Views.Tools.VagFlashRepositoryPage());
+            navigation.Register(ViewKeys.ImmobilizerFiles, _ => new Views.Tools.ImmobilizerFilesPage());
 
             // Support
 
@@ -67,6 +75,11 @@ namespace PelsaRix.Client
                 fallbackAction: () => NavigationService.Instance.NavigateTo(ViewKeys.SignIn)));
 
             // ECU services
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.OriFiles, Constants.MenuEcu.OriFiles, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DamosCalibration, "DAMOS Calibration", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.VagFlashRepository, Constants.MenuHome.SGO_FRF_files, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.ImmobilizerFiles, "Immobilizer Files", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+
         }
     }
 }
