@@ -20,24 +20,33 @@ namespace PelsaRix.Client.Models
         /// </summary>
         public long DownloadedBytes { get; private set; }
 
-        private readonly Stopwatch _speedClock = new Stopwatch();
+        private readonly Stopwatch _clock = Stopwatch.StartNew();
         private DownloadStage _stage;
         private long _bytesProcessed;
         private long _totalBytes;
+        private long _bytesPerSecond;
         private TimeSpan? _timeRemaining;
+        private bool _stageStarted;
+        private long _stageFirstBytes;
+        private TimeSpan _stageFirstReportAt;
 
         /// <summary>
-        /// A new stage, or a stream starting again from fewer bytes, restarts the speed clock and
-        /// drops the old time left.
+        /// The first report of a stage (or of a stream starting again from fewer bytes) is the
+        /// baseline of the speed, which is then the average since it: 0 until a second report.
         /// </summary>
         public void OnProgressChanged(long bytesProcessed, long? totalBytes, DownloadStage stage)
         {
-            if (!_speedClock.IsRunning || stage != _stage || bytesProcessed < _bytesProcessed)
+            var now = _clock.Elapsed;
+            if (!_stageStarted || stage != _stage || bytesProcessed < _bytesProcessed)
             {
-                _speedClock.Restart();
+                _stageStarted = true;
+                _stageFirstBytes = bytesProcessed;
+                _stageFirstReportAt = now;
                 _timeRemaining = null;
             }
 
+            var seconds = (now - _stageFirstReportAt).TotalSeconds;
+            _bytesPerSecond = seconds > 0 ? (long)((bytesProcessed - _stageFirstBytes) / seconds) : 0;
             _stage = stage;
             _bytesProcessed = bytesProcessed;
             _totalBytes = totalBytes ?? 0;
@@ -60,15 +69,12 @@ namespace PelsaRix.Client.Models
         }
 
         /// <summary>
-        /// Speed is the stream's bytes over the time since its stage began; a finished stream has
-        /// no time left.
+        /// A stream read to its total has no time left.
         /// </summary>
         private void ReportProgress()
         {
-            var seconds = _speedClock.Elapsed.TotalSeconds;
-            var bytesPerSecond = seconds > 0 ? (long)(_bytesProcessed / seconds) : 0;
             var timeRemaining = _totalBytes > 0 && _bytesProcessed >= _totalBytes ? TimeSpan.Zero : _timeRemaining;
-            Progress?.Report(new DownloadProgress(_stage, _bytesProcessed, _totalBytes, bytesPerSecond, timeRemaining));
+            Progress?.Report(new DownloadProgress(_stage, _bytesProcessed, _totalBytes, _bytesPerSecond, timeRemaining));
         }
 
         public IProgress<DownloadProgress>? Progress { get; set; }
