@@ -5,8 +5,10 @@ using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.State;
+using PelsaRix.Client.Views.Info;
 using PelsaRix.Client.Views.Menu;
 using PelsaRix.Client.Views.Shell;
+using PelsaRix.Client.Views.Tools;
 
 namespace PelsaRix.Client
 {
@@ -37,6 +39,9 @@ namespace PelsaRix.Client
 
         private static void RegisterServices()
         {
+            // ECU services and file repositories
+            // A factory, not a singleton: each page reads the vehicle list as the data sync last left it.
+            ServiceRegistry.Register(() => new PelsaRix.Shared.Services.VehicleDataService());
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -47,8 +52,22 @@ namespace PelsaRix.Client
             // Account
 
             // Offline tools and info pages
+            navigation.Register(ViewKeys.DtcSearch, _ => new DtcSearchPage());
+            navigation.Register(ViewKeys.EcuCloningInfo, _ => new EcuCloningInfoPage());
+            navigation.Register(ViewKeys.EcuMcuInfo, _ => new EcuMcuInfoPage());
+            navigation.Register(ViewKeys.DumpStringSearch, _ => new DumpStringPage());
+            navigation.Register(ViewKeys.HexComparator, _ => new HexComparatorPage());
+            navigation.Register(ViewKeys.Documentation, _ => new DocumentationPage());
+            navigation.Register(ViewKeys.Help, _ => new HelpPage());
+            navigation.Register(ViewKeys.About, _ => new AboutPage());
+            navigation.Register(ViewKeys.Settings, _ => new SettingsPage());
 
             // ECU services and file repositories
+            navigation.Register(ViewKeys.EcuServicesMenu, _ => new EcuServicesMenuPage(Constants.EcuServicesMenuPageId));
+            navigation.Register(ViewKeys.OriFiles, _ => new Views.OriFiles.OriSearchPage());
+            navigation.Register(ViewKeys.DamosCalibration, _ => new Views.OriFiles.DamosCalibrationPage());
+            navigation.Register(ViewKeys.VagFlashRepository, _ => new Views.Tools.VagFlashRepositoryPage());
+            navigation.Register(ViewKeys.ImmobilizerFiles, _ => new Views.Tools.ImmobilizerFilesPage());
 
             // Support
             navigation.Register(ViewKeys.TicketList, _ => new Views.Support.TicketListPage());
@@ -68,8 +87,19 @@ namespace PelsaRix.Client
                 PageCategory.HomeTool,
                 canNavigate: () => SessionState.IsActivated,
                 fallbackAction: () => NavigationService.Instance.NavigateTo(ViewKeys.SignIn)));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DtcSearch, Constants.MenuHome.DtcSearch, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuCloningInfo, Constants.MenuHome.CloningInfos, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.EcuMcuInfo, Constants.MenuHome.EcuInfos, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DumpStringSearch, Constants.MenuHome.DumpStringSearcher, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.HexComparator, Constants.MenuHome.ToolsCompareEcu, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.Documentation, Constants.MenuHome.Tutorial, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
 
             // ECU services
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.OriFiles, Constants.MenuEcu.OriFiles, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DamosCalibration, "DAMOS Calibration", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.VagFlashRepository, Constants.MenuHome.SGO_FRF_files, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.ImmobilizerFiles, "Immobilizer Files", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+
         }
     }
 }

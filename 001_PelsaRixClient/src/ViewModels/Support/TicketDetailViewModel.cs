@@ -365,7 +365,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 });
 
                 UpdateUIOnDownloadStart();
-                // The token is read from settings on each call, so a token refreshed elsewhere is
+                // The token is read from TokenStore on each call, so a token refreshed elsewhere is
                 // picked up.
                 var apiService = new ApiService(TokenStore.GetAccessToken());
                 // ResponseHeadersRead returns once the headers arrive, so the body streams to disk

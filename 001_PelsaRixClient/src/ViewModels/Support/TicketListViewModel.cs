@@ -347,7 +347,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 // Reset at the start so a successful retry clears the offline banner.
                 IsOffline = false;
 
-                // The token is read on each call, so a token replaced in settings takes effect at
+                // The token is read on each call, so a token replaced in TokenStore takes effect at
                 // once.
                 string jwToken = TokenStore.GetAccessToken();
                 var api = new ApiService(jwToken);
