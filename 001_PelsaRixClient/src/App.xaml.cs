@@ -37,6 +37,15 @@ namespace PelsaRix.Client
             MainWindow.Show();
         }
 
+        /// <summary>
+        /// The ticket sync owns the tray icon, which must go with the program.
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            Services.Sync.TicketSyncCoordinator.Instance.Dispose();
+            base.OnExit(e);
+        }
+
         private static void RegisterServices()
         {
             // ECU services and file repositories
