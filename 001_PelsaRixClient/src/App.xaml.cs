@@ -37,6 +37,8 @@ namespace PelsaRix.Client
 
         private static void RegisterServices()
         {
+            // Account
+            ServiceRegistry.Register<ISubscriptionStateService>(() => new SubscriptionStateService(new PelsaRix.Client.ApiClients.SubscriptionApiClient()));
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -45,6 +47,9 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.Home, _ => new HomeMenuPage());
 
             // Account
+            navigation.Register(ViewKeys.SignIn, _ => new PelsaRix.Client.Views.Auth.SignInCC());
+            navigation.Register(ViewKeys.SignUp, _ => new PelsaRix.Client.Views.Auth.SignUpPage());
+            navigation.Register(ViewKeys.UpdateRequired, parameter => new PelsaRix.Client.Views.SystemPages.UpdateRequiredPage(parameter as PelsaRix.Shared.Models.AuthResponse));
 
             // Offline tools and info pages
 

@@ -23,7 +23,7 @@ namespace PelsaRix.Client.ApiClients
         /// </summary>
         public SubscriptionApiClient()
         {
-            var token = PelsaRix.Client.UserServices.Properties.Default.JwtToken;
+            var token = PelsaRix.Client.Services.TokenStore.GetAccessToken();
             _apiService = new ApiService(token);
         }
 

@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PelsaRix.Client.Helper;
+using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Models;
 
@@ -14,7 +15,8 @@ namespace PelsaRix.Client.Services
     /// <summary>
     /// Renews the session's tokens with the stored refresh token, one refresh at a time: callers
     /// that arrive while a refresh runs wait for it and share its outcome. A refresh token the
-    /// server refuses ends the session (tokens cleared); a network failure leaves it as it is.
+    /// server refuses ends the session (tokens cleared, session marked expired); a network failure
+    /// leaves it as it is.
     /// </summary>
     public static class RefreshCoordinator
     {
@@ -38,7 +40,7 @@ namespace PelsaRix.Client.Services
                 var expiresAt = TokenStore.GetRefreshTokenExpiresAtUtc();
                 if (expiresAt.HasValue && expiresAt.Value <= DateTime.UtcNow)
                 {
-                    TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                    EndSession(refreshToken);
                     return false;
                 }
 
@@ -49,7 +51,7 @@ namespace PelsaRix.Client.Services
                     if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.BadRequest)
                     {
                         AppLogger.Log("RefreshCoordinator", "Refresh token refused; the session has ended");
-                        TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                        EndSession(refreshToken);
                         return false;
                     }
                     if (!response.IsSuccessStatusCode)
@@ -76,6 +78,16 @@ namespace PelsaRix.Client.Services
             {
                 _gate.Release();
             }
+        }
+
+        /// <summary>
+        /// Clears the tokens and marks the session expired (SessionExpiredHandler), so every page
+        /// shows the expiry and leads back to sign-in. A session renewed meanwhile is left alone.
+        /// </summary>
+        private static void EndSession(string refreshToken)
+        {
+            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken))
+                SessionExpiredHandler.ShowIfNeeded();
         }
     }
 }

@@ -1,7 +1,4 @@
 using PelsaRix.Client.AppHelper;
-using PelsaRix.Client.Frames.Authorization;
-using PelsaRix.Client.Frames.Menu;
-using PelsaRix.Client.Frames.Support;
 using PelsaRix.Client.Helper;
 using PelsaRix.Client.Resources.Strings;
 using PelsaRix.Client.Services;
@@ -13,7 +10,6 @@ using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Models;
 using Markdig.Extensions.TaskLists;
-using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -24,7 +20,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
-using PelsaRix.Client.Models.Health;
 
 namespace PelsaRix.Client.ViewModels.Auth
 {
