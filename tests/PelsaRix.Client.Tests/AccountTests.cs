@@ -135,7 +135,7 @@ namespace PelsaRix.Client.Tests
         }
 
         [Fact]
-        public async Task ARefusedOrExpiredRefreshTokenEndsTheSession()
+        public async Task ARefusedOrExpiredRefreshTokenEndsTheSessionAndMarksASignedInOneExpired()
         {
             try
             {
@@ -152,14 +152,15 @@ namespace PelsaRix.Client.Tests
                 Assert.False(SessionState.IsActivated);
                 Assert.True(SessionExpiredHandler.IsSessionExpired);
 
-                // Expired on this side: ended without asking the server.
+                // Expired on this side, before sign-in (a silent restore): ended without asking
+                // the server, and no signed-in session to mark expired.
                 SessionExpiredHandler.Reset();
                 await _server.SignInNewUserAsync();
                 TokenStore.SaveTokens(TokenStore.GetAccessToken(), TokenStore.GetRefreshToken(), DateTime.UtcNow, DateTime.UtcNow.AddSeconds(-1));
 
                 Assert.False(await RefreshCoordinator.TryRefreshAsync());
                 Assert.Equal(string.Empty, TokenStore.GetRefreshToken());
-                Assert.True(SessionExpiredHandler.IsSessionExpired);
+                Assert.False(SessionExpiredHandler.IsSessionExpired);
             }
             finally
             {

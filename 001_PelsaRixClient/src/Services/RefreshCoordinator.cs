@@ -6,6 +6,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PelsaRix.Client.Helper;
+using PelsaRix.Client.State;
 using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Models;
@@ -81,12 +82,14 @@ namespace PelsaRix.Client.Services
         }
 
         /// <summary>
-        /// Clears the tokens and marks the session expired (SessionExpiredHandler), so every page
-        /// shows the expiry and leads back to sign-in. A session renewed meanwhile is left alone.
+        /// Clears the tokens; a signed-in session is also marked expired (SessionExpiredHandler), so
+        /// its pages show the expiry and lead back to sign-in. A silent restore that fails before
+        /// sign-in marks nothing. A session renewed meanwhile is left alone.
         /// </summary>
         private static void EndSession(string refreshToken)
         {
-            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken))
+            var wasSignedIn = SessionState.IsActivated;
+            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken) && wasSignedIn)
                 SessionExpiredHandler.ShowIfNeeded();
         }
     }
