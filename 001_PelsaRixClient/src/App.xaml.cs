@@ -41,6 +41,10 @@ namespace PelsaRix.Client
         {
             // Account
             ServiceRegistry.Register<ISubscriptionStateService>(() => new SubscriptionStateService(new PelsaRix.Client.ApiClients.SubscriptionApiClient()));
+
+            // ECU services and file repositories
+            // A factory, not a singleton: each page reads the vehicle list as the data sync last left it.
+            ServiceRegistry.Register(() => new PelsaRix.Shared.Services.VehicleDataService());
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -65,6 +69,11 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.Settings, _ => new SettingsPage());
 
             // ECU services and file repositories
+            navigation.Register(ViewKeys.EcuServicesMenu, _ => new EcuServicesMenuPage(Constants.EcuServicesMenuPageId));
+            navigation.Register(ViewKeys.OriFiles, _ => new Views.OriFiles.OriSearchPage());
+            navigation.Register(ViewKeys.DamosCalibration, _ => new Views.OriFiles.DamosCalibrationPage());
+            navigation.Register(ViewKeys.VagFlashRepository, _ => new Views.Tools.VagFlashRepositoryPage());
+            navigation.Register(ViewKeys.ImmobilizerFiles, _ => new Views.Tools.ImmobilizerFilesPage());
 
             // Support
 
@@ -89,6 +98,11 @@ namespace PelsaRix.Client
             ToolRegistry.Register(new ToolDefinition(ViewKeys.Documentation, Constants.MenuHome.Tutorial, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
 
             // ECU services
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.OriFiles, Constants.MenuEcu.OriFiles, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DamosCalibration, "DAMOS Calibration", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.VagFlashRepository, Constants.MenuHome.SGO_FRF_files, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.ImmobilizerFiles, "Immobilizer Files", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+
         }
     }
 }
