@@ -76,6 +76,9 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.ImmobilizerFiles, _ => new Views.Tools.ImmobilizerFilesPage());
 
             // Support
+            navigation.Register(ViewKeys.TicketList, _ => new Views.Support.TicketListPage());
+            navigation.Register(ViewKeys.TicketDetail, ticketId => new Views.Support.TicketDetailPage((int)ticketId));
+            navigation.Register(ViewKeys.MyBalance, _ => new Views.Support.MyBalancePage());
 
             // Service requests
         }
