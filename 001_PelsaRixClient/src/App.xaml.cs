@@ -48,6 +48,9 @@ namespace PelsaRix.Client
 
         private static void RegisterServices()
         {
+            // Account
+            ServiceRegistry.Register<ISubscriptionStateService>(() => new SubscriptionStateService(new PelsaRix.Client.ApiClients.SubscriptionApiClient()));
+
             // ECU services and file repositories
             // A factory, not a singleton: each page reads the vehicle list as the data sync last left it.
             ServiceRegistry.Register(() => new PelsaRix.Shared.Services.VehicleDataService());
@@ -59,6 +62,9 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.Home, _ => new HomeMenuPage());
 
             // Account
+            navigation.Register(ViewKeys.SignIn, _ => new PelsaRix.Client.Views.Auth.SignInCC());
+            navigation.Register(ViewKeys.SignUp, _ => new PelsaRix.Client.Views.Auth.SignUpPage());
+            navigation.Register(ViewKeys.UpdateRequired, parameter => new PelsaRix.Client.Views.SystemPages.UpdateRequiredPage(parameter as PelsaRix.Shared.Models.AuthResponse));
 
             // Offline tools and info pages
             navigation.Register(ViewKeys.DtcSearch, _ => new DtcSearchPage());
