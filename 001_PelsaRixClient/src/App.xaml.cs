@@ -32,6 +32,7 @@ namespace PelsaRix.Client
             RegisterServices();
             RegisterViews(NavigationService.Instance);
             RegisterTools();
+            RefreshCoordinator.SessionExpired += () => Dispatcher.BeginInvoke(new System.Action(AppHelper.MessageBoxHelper.ShowSessionExpired));
 
             MainWindow = new MainWindow();
             MainWindow.Show();

@@ -24,6 +24,12 @@ namespace PelsaRix.Client.Services
         private static readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
+        /// <summary>
+        /// Raised once when a signed-in session ends because its refresh was refused; the app
+        /// shows the session-expired message (MessageBoxHelper.ShowSessionExpired).
+        /// </summary>
+        public static event Action SessionExpired;
+
         public static async Task<bool> TryRefreshAsync()
         {
             var refreshToken = TokenStore.GetRefreshToken();
@@ -89,8 +95,8 @@ namespace PelsaRix.Client.Services
         private static void EndSession(string refreshToken)
         {
             var wasSignedIn = SessionState.IsActivated;
-            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken) && wasSignedIn)
-                SessionExpiredHandler.ShowIfNeeded();
+            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken) && wasSignedIn && SessionExpiredHandler.ShowIfNeeded())
+                SessionExpired?.Invoke();
         }
     }
 }
