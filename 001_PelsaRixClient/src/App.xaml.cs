@@ -4,7 +4,6 @@ using PelsaRix.Client.Helper;
 using PelsaRix.Client.Infrastructure;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
-using PelsaRix.Client.Shared.Services;
 using PelsaRix.Client.State;
 using PelsaRix.Client.Views.Info;
 using PelsaRix.Client.Views.Menu;
@@ -34,15 +33,32 @@ namespace PelsaRix.Client
             RegisterServices();
             RegisterViews(NavigationService.Instance);
             RegisterTools();
+            RefreshCoordinator.SessionExpired += () => Dispatcher.BeginInvoke(new System.Action(AppHelper.MessageBoxHelper.ShowSessionExpired));
 
             MainWindow = new MainWindow();
             MainWindow.Show();
         }
 
+        /// <summary>
+        /// The ticket sync owns the tray icon, which must go with the program.
+        /// </summary>
+        protected override void OnExit(ExitEventArgs e)
+        {
+            Services.Sync.TicketSyncCoordinator.Instance.Dispose();
+            base.OnExit(e);
+        }
+
         private static void RegisterServices()
         {
+            // Account
+            ServiceRegistry.Register<ISubscriptionStateService>(() => new SubscriptionStateService(new PelsaRix.Client.ApiClients.SubscriptionApiClient()));
+
+            // ECU services and file repositories
+            // A factory, not a singleton: each page reads the vehicle list as the data sync last left it.
+            ServiceRegistry.Register(() => new PelsaRix.Shared.Services.VehicleDataService());
+
             // Service requests
-            ServiceRegistry.RegisterSingleton(() => new FileValidationService());
+            ServiceRegistry.RegisterSingleton(() => new PelsaRix.Client.Shared.Services.FileValidationService());
         }
 
         private static void RegisterViews(NavigationService navigation)
@@ -51,6 +67,9 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.Home, _ => new HomeMenuPage());
 
             // Account
+            navigation.Register(ViewKeys.SignIn, _ => new PelsaRix.Client.Views.Auth.SignInCC());
+            navigation.Register(ViewKeys.SignUp, _ => new PelsaRix.Client.Views.Auth.SignUpPage());
+            navigation.Register(ViewKeys.UpdateRequired, parameter => new PelsaRix.Client.Views.SystemPages.UpdateRequiredPage(parameter as PelsaRix.Shared.Models.AuthResponse));
 
             // Offline tools and info pages
             navigation.Register(ViewKeys.DtcSearch, _ => new DtcSearchPage());
@@ -64,8 +83,16 @@ namespace PelsaRix.Client
             navigation.Register(ViewKeys.Settings, _ => new SettingsPage());
 
             // ECU services and file repositories
+            navigation.Register(ViewKeys.EcuServicesMenu, _ => new EcuServicesMenuPage(Constants.EcuServicesMenuPageId));
+            navigation.Register(ViewKeys.OriFiles, _ => new Views.OriFiles.OriSearchPage());
+            navigation.Register(ViewKeys.DamosCalibration, _ => new Views.OriFiles.DamosCalibrationPage());
+            navigation.Register(ViewKeys.VagFlashRepository, _ => new Views.Tools.VagFlashRepositoryPage());
+            navigation.Register(ViewKeys.ImmobilizerFiles, _ => new Views.Tools.ImmobilizerFilesPage());
 
             // Support
+            navigation.Register(ViewKeys.TicketList, _ => new Views.Support.TicketListPage());
+            navigation.Register(ViewKeys.TicketDetail, ticketId => new Views.Support.TicketDetailPage((int)ticketId));
+            navigation.Register(ViewKeys.MyBalance, _ => new Views.Support.MyBalancePage());
 
             // Service requests
             navigation.Register(ViewKeys.CreateTicket, pageId => new CreateTicketPage(pageId as string));
@@ -92,6 +119,10 @@ namespace PelsaRix.Client
             ToolRegistry.Register(new ToolDefinition(ViewKeys.Documentation, Constants.MenuHome.Tutorial, "/Images/Tools/PelsaRixIcon.png", PageCategory.HomeTool));
 
             // ECU services
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.OriFiles, Constants.MenuEcu.OriFiles, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.DamosCalibration, "DAMOS Calibration", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.VagFlashRepository, Constants.MenuHome.SGO_FRF_files, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
+            ToolRegistry.Register(new ToolDefinition(ViewKeys.ImmobilizerFiles, "Immobilizer Files", "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService));
 
             // Service requests: the title is the page id
             ToolRegistry.Register(new ToolDefinition(ViewKeys.CreateTicket, Constants.MenuEcu.NewTicket, "/Images/Tools/PelsaRixIcon.png", PageCategory.EcuService, navigationParameter: Constants.MenuEcu.NewTicket));

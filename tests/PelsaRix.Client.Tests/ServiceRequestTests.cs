@@ -19,8 +19,8 @@ namespace PelsaRix.Client.Tests
 {
     /// <summary>
     /// Service requests against the stand-in: the upload with progress that the request pages
-    /// use, the ticket without a file (SupportTicketService), and the file rules checked before
-    /// any upload.
+    /// use and the file rules checked before any upload. (The ticket without a file, through
+    /// SupportTicketService, is in SupportTests.)
     /// </summary>
     [Collection("StandIn")]
     public class ServiceRequestTests : IDisposable
@@ -102,22 +102,6 @@ namespace PelsaRix.Client.Tests
             var ticket = (await GetTicketsAsync()).Single();
             Assert.Equal("MD1 IMMO OFF", ticket.ProductName);
             Assert.EndsWith("eeprom.bin", ticket.ClientFileUrl);
-        }
-
-        [Fact]
-        public async Task ATicketWithoutAFileGoesThroughTheSupportTicketService()
-        {
-            var phone = await _server.SignInNewUserAsync();
-
-            using (var response = await new SupportTicketService().SendSupportTicketAsync(
-                phone, "Request ORI file", "Car Brand: Audi", ConstantsComon.Api.SupportApiUrlUploadFile3, new List<string> { "ORI File Request" }))
-            {
-                Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
-            }
-
-            var ticket = (await GetTicketsAsync()).Single();
-            Assert.Equal("ORI File Request", ticket.ProductName);
-            Assert.Null(ticket.ClientFileUrl);
         }
 
         [Theory]

@@ -6,6 +6,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PelsaRix.Client.Helper;
+using PelsaRix.Client.State;
+using PelsaRix.Client.ViewModels.Support;
 using PelsaRix.Shared.Constants;
 using PelsaRix.Shared.Models;
 
@@ -14,12 +16,19 @@ namespace PelsaRix.Client.Services
     /// <summary>
     /// Renews the session's tokens with the stored refresh token, one refresh at a time: callers
     /// that arrive while a refresh runs wait for it and share its outcome. A refresh token the
-    /// server refuses ends the session (tokens cleared); a network failure leaves it as it is.
+    /// server refuses ends the session (tokens cleared, session marked expired); a network failure
+    /// leaves it as it is.
     /// </summary>
     public static class RefreshCoordinator
     {
         private static readonly SemaphoreSlim _gate = new SemaphoreSlim(1, 1);
         private static readonly HttpClient _httpClient = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
+
+        /// <summary>
+        /// Raised once when a signed-in session ends because its refresh was refused; the app
+        /// shows the session-expired message (MessageBoxHelper.ShowSessionExpired).
+        /// </summary>
+        public static event Action SessionExpired;
 
         public static async Task<bool> TryRefreshAsync()
         {
@@ -38,7 +47,7 @@ namespace PelsaRix.Client.Services
                 var expiresAt = TokenStore.GetRefreshTokenExpiresAtUtc();
                 if (expiresAt.HasValue && expiresAt.Value <= DateTime.UtcNow)
                 {
-                    TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                    EndSession(refreshToken);
                     return false;
                 }
 
@@ -49,7 +58,7 @@ namespace PelsaRix.Client.Services
                     if (response.StatusCode == HttpStatusCode.Unauthorized || response.StatusCode == HttpStatusCode.BadRequest)
                     {
                         AppLogger.Log("RefreshCoordinator", "Refresh token refused; the session has ended");
-                        TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken);
+                        EndSession(refreshToken);
                         return false;
                     }
                     if (!response.IsSuccessStatusCode)
@@ -76,6 +85,18 @@ namespace PelsaRix.Client.Services
             {
                 _gate.Release();
             }
+        }
+
+        /// <summary>
+        /// Clears the tokens; a signed-in session is also marked expired (SessionExpiredHandler), so
+        /// its pages show the expiry and lead back to sign-in. A silent restore that fails before
+        /// sign-in marks nothing. A session renewed meanwhile is left alone.
+        /// </summary>
+        private static void EndSession(string refreshToken)
+        {
+            var wasSignedIn = SessionState.IsActivated;
+            if (TokenStore.ClearTokensIfRefreshTokenMatches(refreshToken) && wasSignedIn && SessionExpiredHandler.ShowIfNeeded())
+                SessionExpired?.Invoke();
         }
     }
 }

@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Net.Http;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Input;
 using PelsaRix.Client.Controls;
@@ -39,6 +40,10 @@ namespace PelsaRix.Client.ViewModels.Support
         private bool _isSessionExpired = SessionExpiredHandler.IsSessionExpired;
         private LoadingOverlay _loadingOverlay;
         private CancellationTokenSource _pageCts = new CancellationTokenSource();
+        /// <summary>
+        /// One guarded operation (such as a download) at a time per page.
+        /// </summary>
+        protected readonly SemaphoreSlim _operationLock = new SemaphoreSlim(1, 1);
 
         protected bool _isBusy
         {
@@ -226,30 +231,32 @@ namespace PelsaRix.Client.ViewModels.Support
         /// The session's access token, the only token the program has. Empty when there is none,
         /// never an exception.
         /// </summary>
-        protected System.Threading.Tasks.Task<string> GetFirebaseTokenSafeAsync()
+        protected Task<string> GetFirebaseTokenSafeAsync()
         {
             try
             {
-                return System.Threading.Tasks.Task.FromResult(TokenStore.GetAccessToken() ?? string.Empty);
+                return Task.FromResult(TokenStore.GetAccessToken() ?? string.Empty);
             }
             catch (Exception ex)
             {
                 AppLogger.LogError("SupportBaseViewModel.GetFirebaseTokenSafeAsync", ex);
-                return System.Threading.Tasks.Task.FromResult(string.Empty);
+                return Task.FromResult(string.Empty);
             }
         }
 
         /// <summary>
         /// True for a 401 that the refresh could not cure: the session is marked expired and the
-        /// session-expired dialog shown. The caller then leaves for sign-in.
+        /// session-expired dialog shown, unless the refused refresh has shown it already. The
+        /// caller then leaves for sign-in.
         /// </summary>
-        protected System.Threading.Tasks.Task<bool> HandleSessionExpiredAsync(HttpResponseMessage response)
+        protected Task<bool> HandleSessionExpiredAsync(HttpResponseMessage response)
         {
             if (!TryMarkSessionExpired(response))
-                return System.Threading.Tasks.Task.FromResult(false);
+                return Task.FromResult(false);
 
-            PelsaRix.Client.AppHelper.MessageBoxHelper.ShowSessionExpired();
-            return System.Threading.Tasks.Task.FromResult(true);
+            if (SessionExpiredHandler.ShowIfNeeded())
+                PelsaRix.Client.AppHelper.MessageBoxHelper.ShowSessionExpired();
+            return Task.FromResult(true);
         }
 
         /// <summary>

@@ -542,7 +542,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 ecuMessage,
                 ConstantsComon.Api.SupportApiUrlUploadFile3,
                 new List<string> { "ORI File Request" },
-                cancellationToken: PageToken
+                pageToken: PageToken
             );
 
             // The finally block disposes the response on every path, including the early return
