@@ -116,6 +116,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 {
                     _query = value;
                     OnPropertyChanged();
+                    ScheduleDebouncedSearch();
                 }
             }
         }
