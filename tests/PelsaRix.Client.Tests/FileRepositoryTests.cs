@@ -1,11 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using PelsaRix.Client.ApiClients;
+using PelsaRix.Client.Helper;
 using PelsaRix.Client.Models;
 using PelsaRix.Client.Services;
 using PelsaRix.Client.Shared.Exceptions;
@@ -184,6 +186,72 @@ namespace PelsaRix.Client.Tests
 
             Assert.Equal("previous file", File.ReadAllText(path));
             Assert.Equal(new[] { "keep.bin" }, Directory.GetFiles(_folder).Select(Path.GetFileName));
+        }
+
+        /// <summary>
+        /// Gives 8 KB every 40 ms, a steady speed, until its chunks are read.
+        /// </summary>
+        private sealed class SlowStream : Stream
+        {
+            private int _chunksLeft;
+            public SlowStream(int chunks) { _chunksLeft = chunks; }
+            public override async Task<int> ReadAsync(byte[] buffer, int offset, int count, CancellationToken cancellationToken)
+            {
+                if (_chunksLeft-- <= 0) return 0;
+                await Task.Delay(40, cancellationToken);
+                return Math.Min(count, 8192);
+            }
+            public override bool CanRead => true;
+            public override bool CanSeek => false;
+            public override bool CanWrite => false;
+            public override long Length => throw new NotSupportedException();
+            public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+            public override void Flush() { }
+            public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+            public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+            public override void SetLength(long value) => throw new NotSupportedException();
+            public override void Write(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+        }
+
+        [Fact]
+        public async Task TheTimeLeftFollowsTheSpeedAfterTheSpeedWindowStartsAgain()
+        {
+            // About 5 s at a steady speed: the speed window starts again after 3 s.
+            const int chunks = 110;
+            const long total = chunks * 8192L;
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            var reports = new List<(double? Eta, long Bytes, double At)>();
+            var log = new ProgressLog { OnReport = p => reports.Add((p.EstimatedTimeRemaining?.TotalSeconds, p.BytesProcessed, clock.Elapsed.TotalSeconds)) };
+
+            await DownloadStreamHelper.CopyToWithProgressAsync(new SlowStream(chunks), Stream.Null, total, DownloadStage.Downloading, new DownloadContext { Progress = log });
+
+            // No estimate for the first 0.5 s of each window: the second window's first estimate
+            // comes after the second gap.
+            var firstWindow = reports.FindIndex(r => r.Eta != null);
+            var gap = reports.FindIndex(firstWindow, r => r.Eta == null);
+            var secondWindow = reports.FindIndex(gap, r => r.Eta != null);
+            Assert.True(secondWindow > 0);
+            var (eta, bytes, at) = reports[secondWindow];
+            // Against the time left at the average speed so far.
+            Assert.True(eta.Value / ((total - bytes) / (bytes / at)) > 0.4, $"{eta} s left at {bytes} bytes after {at} s");
+        }
+
+        [Fact]
+        public async Task AnEmptyEntryIsExtractedAsAnEmptyFile()
+        {
+            var zipPath = Path.Combine(_folder, "empty.zip");
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                zip.CreateEntry("empty.bin");
+            }
+            var path = Path.Combine(_folder, "empty.bin");
+
+            using (var zip = ZipFile.OpenRead(zipPath))
+            {
+                await DownloadStreamHelper.ExtractZipEntryAsync(zip.Entries.Single(), path, new DownloadContext());
+            }
+
+            Assert.Equal(0, new FileInfo(path).Length);
         }
 
         [Fact]

@@ -208,6 +208,7 @@ namespace PelsaRix.Client.Helper
             {
                 var content = await ApiService.GetStringAsync(downloadUrl);
                 if (content == null) return false;
+                Directory.CreateDirectory(Path.GetDirectoryName(localFilePath));
                 File.WriteAllText(localFilePath, content, Encoding.UTF8);
                 return true;
             }

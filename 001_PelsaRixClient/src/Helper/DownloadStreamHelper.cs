@@ -30,6 +30,8 @@ namespace PelsaRix.Client.Helper
             var timer = Stopwatch.StartNew();
             var throttleTimer = Stopwatch.StartNew();
             long lastProgressUpdate = 0;
+            // Bytes read when the speed window last started.
+            long windowStartBytes = 0;
 
             // Register cancellation to properly cancel the stream operation
             var cancellationRegistration = context.CancellationToken.Register(() =>
@@ -65,9 +67,10 @@ namespace PelsaRix.Client.Helper
                             if (timer.Elapsed.TotalSeconds >= 3.0)
                             {
                                 timer.Restart();
+                                windowStartBytes = totalRead;
                             }
 
-                            double speed = totalRead / timer.Elapsed.TotalSeconds;
+                            double speed = (totalRead - windowStartBytes) / timer.Elapsed.TotalSeconds;
                             if (speed > 0 && totalBytes.HasValue)
                             {
                                 // Example: total 10,000,000, read 4,000,000, speed 2,000,000 B/s
@@ -164,9 +167,9 @@ namespace PelsaRix.Client.Helper
 
                 // Verify extraction completed
                 extractStream.Flush(true);
-                // An empty output is always treated as a failed extraction, even for an entry
-                // whose own length is zero. The flush to disk above runs before this check.
-                if (extractStream.Length == 0)
+                // An empty output is a failed extraction unless the entry itself is empty. The
+                // flush to disk above runs before this check.
+                if (extractStream.Length == 0 && entry.Length != 0)
                 {
                     throw new InvalidDataException("The extracted file is empty.");
                 }

@@ -91,7 +91,7 @@ namespace PelsaRix.Client.Helper
                     // no body transferred.
                     using (var request = new HttpRequestMessage(HttpMethod.Head, ConstantsComon.HomeApiUrl))
                     {
-                        var response = await _pingClient.SendAsync(
+                        using var response = await _pingClient.SendAsync(
                             request,
                             HttpCompletionOption.ResponseHeadersRead,
                             cts.Token).ConfigureAwait(false);

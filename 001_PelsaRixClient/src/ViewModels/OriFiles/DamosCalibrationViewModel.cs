@@ -345,6 +345,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
 
                 _currentDownloadProgress = value;
                 OnPropertyChanged(nameof(CurrentDownloadProgress));
+                OnPropertyChanged(nameof(OverlayIsIndeterminate));
                 OnPropertyChanged(nameof(OverlayProgressValue));
                 OnPropertyChanged(nameof(OverlaySecondaryMessage));
                 OnPropertyChanged(nameof(OverlayMessage));

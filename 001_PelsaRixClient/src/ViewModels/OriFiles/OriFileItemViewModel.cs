@@ -197,7 +197,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
             string Sanitize(string? value)
             {
                 if (string.IsNullOrWhiteSpace(value))
-                    return "N/A";
+                    return "N_A";
 
                 // Invalid characters are replaced before trimming, so " 12:34 " becomes "12_34".
                 foreach (var invalidChar in Path.GetInvalidFileNameChars())

@@ -279,6 +279,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                 if (Equals(_currentDownloadProgress, value)) return;
                 _currentDownloadProgress = value;
                 OnPropertyChanged(nameof(CurrentDownloadProgress));
+                OnPropertyChanged(nameof(OverlayIsIndeterminate));
                 OnPropertyChanged(nameof(OverlayProgressValue));
                 OnPropertyChanged(nameof(OverlaySecondaryMessage));
                 OnPropertyChanged(nameof(OverlayMessage));

@@ -284,9 +284,9 @@ namespace PelsaRix.Client.ViewModels.Support
             catch (Exception ex)
             {
                 AppLogger.LogError("MyBalance.LoadTransactions", ex);
-                // On any failure the list empties and the total drops to 0.
-                Transactions = new List<CreditTransactionViewModel>();
-                _totalCount = 0;
+                // The caller handles the failure: loading empties the list and marks the session
+                // or offline state, paging undoes its page change, so page, list and total agree.
+                throw;
             }
         }
 

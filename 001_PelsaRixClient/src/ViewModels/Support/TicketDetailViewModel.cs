@@ -356,7 +356,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 ctx.CancellationTokenSource = new CancellationTokenSource();
 
-                // IsCancelled is set before Cancel so that finally can tell a user cancel apart
+                // IsCancelled is set before Cancel so that the catch can tell a user cancel apart
                 // from a failure.
                 LoadingOverlay?.Show("Preparing download...", showCancel: true, () =>
                 {
@@ -471,14 +471,16 @@ namespace PelsaRix.Client.ViewModels.Support
             catch (Exception ex)
             {
                 AppLogger.LogError("TicketDetailViewModel.DownloadFileAsync", ex);
-                CustomMessageBox.ShowErrorThreadSafe($"Failed to download:\n{ex.Message}", "Download Failed");
+                // A cancel pressed on the overlay is no failure.
+                if (ctx?.IsCancelled != true)
+                    CustomMessageBox.ShowErrorThreadSafe($"Failed to download:\n{ex.Message}", "Download Failed");
             }
             finally
             {
-                // Temp files are removed only when the overlay's cancel was not pressed. Both
-                // deletes swallow errors, so a locked file cannot replace the real outcome with a
-                // cleanup error.
-                if (ctx != null && !ctx.IsCancelled)
+                // Temp files are removed after success, failure and cancel alike. Both deletes
+                // swallow errors, so a locked file cannot replace the real outcome with a cleanup
+                // error.
+                if (ctx != null)
                 {
                     try
                     {
@@ -787,8 +789,8 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 string replyContent = description;
 
-                // Handle File Upload
-                var request = new HttpRequestMessage(HttpMethod.Post, url);
+                // Handle File Upload; disposing the request closes the form and the file stream.
+                using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 MultipartFormDataContent form = new MultipartFormDataContent();
                 // The "content" field is always sent, even when empty.
                 form.Add(new StringContent(replyContent ?? ""), "content");

@@ -432,7 +432,8 @@ namespace PelsaRix.Client.ViewModels.Support
                 string jwToken = TokenStore.GetAccessToken();
                 var api = new ApiService(jwToken);
 
-                string url = $"{ConstantsComon.Api.TicketApi}?page={CurrentPage}&pageSize={PageSize}";
+                int requestedPage = CurrentPage;
+                string url = $"{ConstantsComon.Api.TicketApi}?page={requestedPage}&pageSize={PageSize}";
                 string json;
                 // The timeout here is 20 s, shorter than the 30 s used for user-driven loads.
                 using (var cts = new CancellationTokenSource(TimeSpan.FromSeconds(20)))
@@ -442,8 +443,9 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 var response = JsonConvert.DeserializeObject<PaginatedResponse<TicketViewModel>>(json);
 
-                // Unlike LoadTicketSummariesAsync, a null response keeps the current tickets.
-                if (response?.Items != null)
+                // Unlike LoadTicketSummariesAsync, a null response keeps the current tickets, and
+                // so does a page changed by the user while this reload ran.
+                if (response?.Items != null && requestedPage == CurrentPage)
                 {
                     var sorted = response.Items.OrderByDescending(t => t.Id).ToList();
                     

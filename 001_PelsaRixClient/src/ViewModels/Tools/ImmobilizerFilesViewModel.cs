@@ -216,6 +216,9 @@ namespace PelsaRix.Client.ViewModels.Tools
                 OnPropertyChanged(nameof(IsSearching));
                 OnPropertyChanged(nameof(HasNext));
                 OnPropertyChanged(nameof(HasPrevious));
+                OnPropertyChanged(nameof(OverlayIsVisible));
+                OnPropertyChanged(nameof(OverlayIsIndeterminate));
+                OnPropertyChanged(nameof(OverlayMessage));
                 CommandManager.InvalidateRequerySuggested();
             }
         }
@@ -350,6 +353,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 if (Equals(_currentDownloadProgress, value)) return;
                 _currentDownloadProgress = value;
                 OnPropertyChanged(nameof(CurrentDownloadProgress));
+                OnPropertyChanged(nameof(OverlayIsIndeterminate));
                 OnPropertyChanged(nameof(OverlayProgressValue));
                 OnPropertyChanged(nameof(OverlaySecondaryMessage));
                 OnPropertyChanged(nameof(OverlayMessage));

@@ -169,10 +169,13 @@ namespace PelsaRix.Client.ViewModels.Tools
                 {
                     _isSearching = value;
                     OnPropertyChanged();
-                    // HasNext and HasPrevious read IsSearching in their getters, so bindings and
-                    // commands must be told they changed too.
+                    // HasNext, HasPrevious and the overlay read IsSearching in their getters, so
+                    // bindings and commands must be told they changed too.
                     OnPropertyChanged(nameof(HasNext));
                     OnPropertyChanged(nameof(HasPrevious));
+                    OnPropertyChanged(nameof(OverlayIsVisible));
+                    OnPropertyChanged(nameof(OverlayIsIndeterminate));
+                    OnPropertyChanged(nameof(OverlayMessage));
                     CommandManager.InvalidateRequerySuggested();
                 }
             }
@@ -295,6 +298,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 {
                     _currentDownloadProgress = value;
                     OnPropertyChanged();
+                    OnPropertyChanged(nameof(OverlayIsIndeterminate));
                     OnPropertyChanged(nameof(OverlayProgressValue));
                     OnPropertyChanged(nameof(OverlaySecondaryMessage));
                     OnPropertyChanged(nameof(OverlayMessage));

@@ -559,6 +559,8 @@ namespace PelsaRix.Client.Views.Tools
                 FilesFolderCountLbl.Text = string.Format("{0:N0} files", files.Count);
                 if (files.Count == 0)
                 {
+                    _loadedIndex = null;
+                    ResultListBox.ItemsSource = null;
                     FileContentTextBox.Text = PelsaRix.Client.Resources.Strings.Strings.Message_NoSupportedFilesInSelectedFolder;
                     return;
                 }
@@ -644,11 +646,12 @@ namespace PelsaRix.Client.Views.Tools
             }
             finally
             {
-                // Reset even when the page was left, so a later Loaded can index again.
+                // Reset even when the page was left, so a later Loaded can index again and shows
+                // no loading indicator.
                 _isIndexing = false;
+                isLoading.IsLoading = false;
                 if (!_isDisposed)
                 {
-                    isLoading.IsLoading = false;
                     BrowseButton.IsEnabled = true;
                     RefreshIndexButton.IsEnabled = true;
                 }

@@ -105,7 +105,7 @@ namespace PelsaRix.Client.Views.Tools
 
                     foreach (var item in dataArray)
                     {
-                        string brand = item["IMMO OFF"]?.ToString()?.Trim() ?? "";
+                        string brand = item["BRAND"]?.ToString()?.Trim() ?? "";
                         string ecuTcu = item["MODULE"]?.ToString()?.Trim() ?? "";
 
                         // A row is kept when either brand or module is present. Rows holding only

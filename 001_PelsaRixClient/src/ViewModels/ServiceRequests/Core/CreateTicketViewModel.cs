@@ -456,7 +456,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 // Subject is the bare file name, e.g. "C:\maps\car.bin" gives "car".
                 var subject = $"{Path.GetFileNameWithoutExtension(FilePath)}";
 
-                var response = await ApiClient.PostMultipartWithProgressAsync(
+                using var response = await ApiClient.PostMultipartWithProgressAsync(
                     path: ApiConfig.ApiPaths.CreateEcuSupport,
                     bearerToken: token,
                     fileField: "File",

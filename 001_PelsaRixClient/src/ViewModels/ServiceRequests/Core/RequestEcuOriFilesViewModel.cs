@@ -426,14 +426,23 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 $"{OtherInfo}";
 
             // With a file, the request goes as a multipart upload with progress. Without one, it
-            // goes through the support ticket service.
-            if (HasFile(ModFilePath))
+            // goes through the support ticket service. A timeout or network failure closes the
+            // overlay and is shown as an error.
+            try
             {
-                await SendWithFile(ecuMessage, ModFilePath);
+                if (HasFile(ModFilePath))
+                {
+                    await SendWithFile(ecuMessage, ModFilePath);
+                }
+                else
+                {
+                    await SendWithoutFile(ecuMessage);
+                }
             }
-            else
+            catch (Exception ex)
             {
-                await SendWithoutFile(ecuMessage);
+                LoadingOverlay?.Hide();
+                ShowUiError(Strings.FileNotSentSuccessfully, ex);
             }
         }
 
@@ -456,19 +465,20 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
             LoadingOverlay?.ShowUploadProgress(Strings.PreparingUpload, allowCancel: false);
             LoadingOverlay?.UpdateProgress(0, Strings.PreparingUpload);
 
-            // The upload gets its own client with a 120-second timeout. The bearer token is read
-            // from settings at send time.
-            var httpClient = new ProgressHttpClient(new HttpClient
+            // The upload gets its own client with a 120-second timeout, disposed after the send.
+            // The bearer token is read from TokenStore at send time.
+            using var uploadClient = new HttpClient
             {
                 Timeout = TimeSpan.FromSeconds(120),
                 DefaultRequestHeaders = { Authorization = new AuthenticationHeaderValue("Bearer", TokenStore.GetAccessToken()) }
-            });
+            };
+            var httpClient = new ProgressHttpClient(uploadClient);
 
             string url = ConstantsComon.HomeApiUrl + "/api/Support/upload-ticket";
 
             // Form field names and the fixed subject and operation text are what the endpoint
             // receives, so renaming any of them changes the request.
-            var response = await httpClient.PostWithFileProgressAndRefreshAsync(
+            using var response = await httpClient.PostWithFileProgressAndRefreshAsync(
                 url,
                 form =>
                 {
