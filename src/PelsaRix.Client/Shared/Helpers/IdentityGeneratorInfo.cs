@@ -50,17 +50,17 @@ namespace PelsaRix.Client.Shared.Helpers
             HardwareInformation.DeviceName = "";
             // Must run last, because the hash reads Cpu, Hdd, MotherboardSerialNumber and IsDevice
             // set above.
-            HardwareInformation.HardwareHash = GetHardareHash();
+            HardwareInformation.HardwareHash = GetHardwareHash();
             return HardwareInformation;
         }
 
-        private string GetRegistratinInfo()
+        private string GetRegistrationInfo()
         {
             var stringToEncrypt = JsonConvert.SerializeObject(HardwareInformation);
             return EncryptionService.Encrypt(stringToEncrypt);
         }
 
-        private string GetHardareHash()
+        private string GetHardwareHash()
         {
             // Only these four fields go into the hash, so changes to the OS version or DeviceId
             // leave it unchanged. Member order fixes the JSON text.
