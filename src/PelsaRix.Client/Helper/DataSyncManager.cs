@@ -169,8 +169,8 @@ namespace PelsaRix.Client.Helper
         {
             try
             {
-                var obj = JObject.Parse(File.ReadAllText(filePath));
-                return obj["metadata"]?["version"]?.ToString();
+                var root = JObject.Parse(File.ReadAllText(filePath));
+                return root["metadata"]?["version"]?.ToString();
             }
             catch (Exception ex)
             {

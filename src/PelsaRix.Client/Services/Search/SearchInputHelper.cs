@@ -27,14 +27,14 @@ namespace PelsaRix.Client.Services.Search
         /// </summary>
         public static bool ValidateVagSearch(string? partNumber, string? softwareNumber, string? brand)
         {
-            var p = Normalize(partNumber) ?? string.Empty;
-            var s = Normalize(softwareNumber) ?? string.Empty;
-            var b = Normalize(brand) ?? string.Empty;
+            var normalizedPartNumber = Normalize(partNumber) ?? string.Empty;
+            var normalizedSoftwareNumber = Normalize(softwareNumber) ?? string.Empty;
+            var normalizedBrand = Normalize(brand) ?? string.Empty;
 
             // Any single field reaching its minimum is enough. For example, part "12345" (5
             // characters) fails, but software "1234" passes, so the whole search is valid. All
             // fields empty returns false.
-            return p.Length >= 6 || s.Length >= 4 || b.Length >= 3;
+            return normalizedPartNumber.Length >= SearchConstants.MinPartNumberLength || normalizedSoftwareNumber.Length >= SearchConstants.MinSoftwareNumberLength || normalizedBrand.Length >= SearchConstants.MinBrandLength;
         }
 
         /// <summary>
@@ -46,14 +46,14 @@ namespace PelsaRix.Client.Services.Search
         /// </summary>
         public static bool ValidateOriSearch(string? partNumber, string? softwareNumber, string? ecuBuild, string? vehicleProducer)
         {
-            var p = Normalize(partNumber) ?? string.Empty;
-            var s = Normalize(softwareNumber) ?? string.Empty;
-            var b = Normalize(ecuBuild) ?? string.Empty;
-            var v = Normalize(vehicleProducer) ?? string.Empty;
+            var normalizedPartNumber = Normalize(partNumber) ?? string.Empty;
+            var normalizedSoftwareNumber = Normalize(softwareNumber) ?? string.Empty;
+            var normalizedEcuBuild = Normalize(ecuBuild) ?? string.Empty;
+            var normalizedVehicleProducer = Normalize(vehicleProducer) ?? string.Empty;
 
             // This uses the same any-of rule as the VAG check. Here the third and fourth fields
             // each need 3 characters.
-            return p.Length >= 6 || s.Length >= 4 || b.Length >= 3 || v.Length >= 3;
+            return normalizedPartNumber.Length >= SearchConstants.MinPartNumberLength || normalizedSoftwareNumber.Length >= SearchConstants.MinSoftwareNumberLength || normalizedEcuBuild.Length >= SearchConstants.MinEcuBuildLength || normalizedVehicleProducer.Length >= SearchConstants.MinVehicleProducerLength;
         }
     }
 }

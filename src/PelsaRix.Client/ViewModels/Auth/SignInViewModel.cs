@@ -179,7 +179,7 @@ namespace PelsaRix.Client.ViewModels.Auth
             set { _RememberMe = value; OnPropertyChanged("RememberMe"); }
         }
 
-        // --- Email Verification (US-001): set when login returns 403 EmailNotVerified ---
+        // --- Email Verification: set when login returns 403 EmailNotVerified ---
         private bool _IsEmailVerificationRequired;
         /// <summary>True when the user exists but hasn't verified their email yet.</summary>
         public bool IsEmailVerificationRequired
@@ -244,8 +244,7 @@ namespace PelsaRix.Client.ViewModels.Auth
             user.HardwareHash = HardwareInformation.HardwareHash;
             user.HardwareInformation = HardwareInformation;
             user.AppVersion = Infrastructure.ApplicationInfo.AppVersion;
-            var userLogg = await AuthenticateUser(user);
-            var userResponse = userLogg;
+            var userResponse = await AuthenticateUser(user);
             // AuthenticateUser sets success.Bool to true only for a success status with a body
             // that parsed. A null body gives a null response, which ends in the generic error
             // branch.
@@ -286,22 +285,22 @@ namespace PelsaRix.Client.ViewModels.Auth
                     CheckOptionalUpdateAsync();
                 }
             }
-            else if (userLogg is not null && userLogg.EmailNotVerified)
+            else if (userResponse is not null && userResponse.EmailNotVerified)
             {
-                // US-001: account exists but email hasn't been verified yet.
+                // Account exists but email hasn't been verified yet.
                 // Show the in-page verification panel.
                 PendingVerificationPhone = PhoneNumberTxt;
                 // PendingVerificationPhone keeps the identifier used for this attempt, even if the
                 // field is edited later.
-                VerificationMaskedEmail = userLogg.MaskedEmail;
+                VerificationMaskedEmail = userResponse.MaskedEmail;
                 IsEmailVerificationRequired = true;
-                InfosTxt = userLogg.success.MessageStr ?? "Please verify your email address before logging in.";
+                InfosTxt = userResponse.success.MessageStr ?? "Please verify your email address before logging in.";
             }
-            else if (userLogg is not null && userLogg.success.MessageStr != null)
+            else if (userResponse is not null && userResponse.success.MessageStr != null)
             {
                 // This is the server's message text, or the raw body, as extracted by
                 // AuthenticateUser.
-                InfosTxt = userLogg.success.MessageStr;
+                InfosTxt = userResponse.success.MessageStr;
             }
             else
             {
@@ -380,7 +379,7 @@ namespace PelsaRix.Client.ViewModels.Auth
                 else
                 {
                     string responseBody = await httpResult.Content.ReadAsStringAsync();
-                    // US-001: detect 403 EmailNotVerified so the caller can show the
+                    // Detect 403 EmailNotVerified so the caller can show the
                     // in-page verification panel instead of a generic error.
                     if (httpResult.StatusCode == System.Net.HttpStatusCode.Forbidden)
                     {

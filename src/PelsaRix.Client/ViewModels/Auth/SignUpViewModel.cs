@@ -456,11 +456,11 @@ namespace PelsaRix.Client.ViewModels.Auth
                         // Example: 75 gives "Resend in 1:15", 65 gives "Resend in 1:05" (D2 pads
                         // the seconds), and 59 gives "Resend in 59s". The last label shown is
                         // "Resend in 1s".
-                        int m = remaining / 60;
-                        int s = remaining % 60;
-                        ResendCooldownLabel = m > 0
-                            ? $"Resend in {m}:{s:D2}"
-                            : $"Resend in {s}s";
+                        int minutes = remaining / 60;
+                        int secs = remaining % 60;
+                        ResendCooldownLabel = minutes > 0
+                            ? $"Resend in {minutes}:{secs:D2}"
+                            : $"Resend in {secs}s";
                     });
                     // Cancellation makes Task.Delay throw, which ends the loop early.
                     await Task.Delay(1000, token).ConfigureAwait(false);

@@ -67,7 +67,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
             // The vehicle brand list is filled synchronously in the constructor. The ECU lists
             // stay empty until a vehicle producer is chosen.
             LoadBrands();
-            PageSize = 50;
+            PageSize = OriFileSearchRequest.DefaultPageSize;
             Page = 1;
             TotalPages = 1;
 
@@ -595,9 +595,9 @@ namespace PelsaRix.Client.ViewModels.OriFiles
         {
             VehicleBrands.Clear();
             var brands = _vehicleDataService.GetBrands();
-            foreach (var b in brands)
+            foreach (var brand in brands)
             {
-                VehicleBrands.Add(b);
+                VehicleBrands.Add(brand);
             }
         }
 
@@ -615,9 +615,9 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                 .OrderBy(m => m)
                 .ToList();
 
-            foreach (var m in ecuMakers)
+            foreach (var maker in ecuMakers)
             {
-                EcuBrands.Add(m);
+                EcuBrands.Add(maker);
             }
         }
 
@@ -633,9 +633,9 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                 .OrderBy(m => m)
                 .ToList();
 
-            foreach (var m in ecuModels)
+            foreach (var ecuModel in ecuModels)
             {
-                EcuModels.Add(m);
+                EcuModels.Add(ecuModel);
             }
         }
 
@@ -671,18 +671,18 @@ namespace PelsaRix.Client.ViewModels.OriFiles
         /// </summary>
         private bool ValidateSearchInput()
         {
-            var pnEntered = false;
+            var identifierEntered = false;
             // The checks use the normalized request, so an input counts as entered only if it is
             // still non-blank after normalization.
             var normalizedRequest = BuildSearchRequest();
-            pnEntered = !string.IsNullOrWhiteSpace(normalizedRequest.PartNumber) ||
-                        !string.IsNullOrWhiteSpace(normalizedRequest.SoftwareNumber) ||
-                        !string.IsNullOrWhiteSpace(normalizedRequest.SwUpgrade) ||
-                        !string.IsNullOrWhiteSpace(normalizedRequest.EcuProdNr) ||
-                        !string.IsNullOrWhiteSpace(normalizedRequest.EcuProducerSoftware) ||
-                        !string.IsNullOrWhiteSpace(normalizedRequest.Query);
+            identifierEntered = !string.IsNullOrWhiteSpace(normalizedRequest.PartNumber) ||
+                                !string.IsNullOrWhiteSpace(normalizedRequest.SoftwareNumber) ||
+                                !string.IsNullOrWhiteSpace(normalizedRequest.SwUpgrade) ||
+                                !string.IsNullOrWhiteSpace(normalizedRequest.EcuProdNr) ||
+                                !string.IsNullOrWhiteSpace(normalizedRequest.EcuProducerSoftware) ||
+                                !string.IsNullOrWhiteSpace(normalizedRequest.Query);
 
-            var vehicleOrHardwareContextEntered = !pnEntered
+            var vehicleOrHardwareContextEntered = !identifierEntered
                                                   && (!string.IsNullOrWhiteSpace(normalizedRequest.EcuBuild)
                                                       || !string.IsNullOrWhiteSpace(normalizedRequest.VehicleProducer)
                                                       || !string.IsNullOrWhiteSpace(normalizedRequest.EcuProducer));
@@ -693,9 +693,9 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                 return false;
             }
 
-            // When execution reaches here, vehicleOrHardwareContextEntered is false, so pnEntered
+            // When execution reaches here, vehicleOrHardwareContextEntered is false, so identifierEntered
             // alone decides the result.
-            var hasInputField = pnEntered || vehicleOrHardwareContextEntered;
+            var hasInputField = identifierEntered || vehicleOrHardwareContextEntered;
             if (hasInputField)
             {
                 return true;

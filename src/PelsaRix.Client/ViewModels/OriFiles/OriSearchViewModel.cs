@@ -44,7 +44,7 @@ namespace PelsaRix.Client.ViewModels.OriFiles
             LoadBrands();
 
             // Page 1 of 1 keeps both pager commands disabled until the first search returns.
-            PageSize = 50;
+            PageSize = OriFileSearchRequest.DefaultPageSize;
             Page = 1;
             TotalPages = 1;
 
@@ -397,15 +397,15 @@ namespace PelsaRix.Client.ViewModels.OriFiles
                     var categories = await _apiClient.GetCategoriesAsync();
                     // Takes the first category whose name matches case-insensitively. A null
                     // category list is treated the same as no match.
-                    var ecu = categories?.FirstOrDefault(c => c.Name.Equals(ConstantsComon.CategoryNames.Ecu, StringComparison.OrdinalIgnoreCase));
-                    if (ecu == null)
+                    var ecuCategory = categories?.FirstOrDefault(c => c.Name.Equals(ConstantsComon.CategoryNames.Ecu, StringComparison.OrdinalIgnoreCase));
+                    if (ecuCategory == null)
                     {
                         MessageBoxHelper.ErrorShow("The " + ConstantsComon.CategoryNames.Ecu + " category could not be resolved from the server. Search cannot continue.");
                         // Returning here still runs the finally block. _isCategoryResolved stays
                         // false, so the next search asks the server again.
                         return;
                     }
-                    _ecuCategoryId = ecu.Id;
+                    _ecuCategoryId = ecuCategory.Id;
                     _isCategoryResolved = true;
                 }
             }

@@ -189,8 +189,8 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 var bytes = Convert.FromBase64String(payload);
                 var json = System.Text.Encoding.UTF8.GetString(bytes);
-                var obj = Newtonsoft.Json.Linq.JObject.Parse(json);
-                return obj["userId"]?.ToString() ?? string.Empty;
+                var claims = Newtonsoft.Json.Linq.JObject.Parse(json);
+                return claims["userId"]?.ToString() ?? string.Empty;
             }
             catch
             {

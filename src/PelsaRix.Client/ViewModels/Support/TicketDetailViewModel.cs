@@ -199,7 +199,7 @@ namespace PelsaRix.Client.ViewModels.Support
         /// </summary>
         public bool CanClose => !_isOffline && Ticket != null && Ticket.CanClose;
 
-        // Card 15: Keep latest admin attachment available
+        // Keep latest admin attachment available
         public TicketMessageViewModel LatestAdminAttachment
         {
             get
@@ -715,8 +715,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 // A "null" body leaves Messages null, and every dependent property treats null as
                 // empty.
-                var msgs = JsonConvert.DeserializeObject<List<TicketMessageViewModel>>(json);
-                Messages = msgs;
+                Messages = JsonConvert.DeserializeObject<List<TicketMessageViewModel>>(json);
             }
             catch
             {
@@ -759,8 +758,7 @@ namespace PelsaRix.Client.ViewModels.Support
                     json = await apiService.GetStringOrThrowAsync(url, timeoutCts.Token);
                 }
 
-                var ops = JsonConvert.DeserializeObject<List<TicketOperationViewModel>>(json);
-                Operations = ops;
+                Operations = JsonConvert.DeserializeObject<List<TicketOperationViewModel>>(json);
             }
             catch
             {
@@ -974,11 +972,11 @@ namespace PelsaRix.Client.ViewModels.Support
             }
         }
 
-        private void UpdateProgressUI(DownloadProgress p)
+        private void UpdateProgressUI(DownloadProgress progress)
         {
             string statusMessage = "Please wait...";
 
-            switch (p.Stage)
+            switch (progress.Stage)
             {
                 case DownloadStage.Initializing:
                     statusMessage = "Initializing..."; break;
@@ -993,13 +991,13 @@ namespace PelsaRix.Client.ViewModels.Support
             }
 
             string secondary = string.Empty;
-            if (p.Stage == DownloadStage.Downloading)
+            if (progress.Stage == DownloadStage.Downloading)
             {
                 // Bytes per second become MB/s with two decimals, for example 2621440 gives "2.50
                 // MB/s".
-                string speed = (p.BytesPerSecond / 1024.0 / 1024.0).ToString("0.00") + " MB/s";
+                string speed = (progress.BytesPerSecond / 1024.0 / 1024.0).ToString("0.00") + " MB/s";
                 // Only the minutes and seconds parts are shown. A null estimate shows "--:--".
-                string eta = p.EstimatedTimeRemaining?.ToString(@"mm\:ss") ?? "--:--";
+                string eta = progress.EstimatedTimeRemaining?.ToString(@"mm\:ss") ?? "--:--";
                 secondary = $"{speed} • ETA: {eta}";
             }
 
@@ -1008,7 +1006,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 if (LoadingOverlay != null)
                 {
                     // A null percentage shows as 0.
-                    LoadingOverlay.ProgressValue = p.Percentage ?? 0;
+                    LoadingOverlay.ProgressValue = progress.Percentage ?? 0;
                     LoadingOverlay.Message = statusMessage;
                     LoadingOverlay.SecondaryMessage = secondary;
                 }

@@ -349,8 +349,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
                 // The token is read on each call, so a token replaced in TokenStore takes effect at
                 // once.
-                string jwToken = TokenStore.GetAccessToken();
-                var api = new ApiService(jwToken);
+                var api = new ApiService(TokenStore.GetAccessToken());
 
                 // Example: page 3 requests "?page=3&pageSize=50".
                 string url = $"{ConstantsComon.Api.TicketApi}?page={CurrentPage}&pageSize={PageSize}";
@@ -429,8 +428,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
             try
             {
-                string jwToken = TokenStore.GetAccessToken();
-                var api = new ApiService(jwToken);
+                var api = new ApiService(TokenStore.GetAccessToken());
 
                 int requestedPage = CurrentPage;
                 string url = $"{ConstantsComon.Api.TicketApi}?page={requestedPage}&pageSize={PageSize}";
@@ -476,8 +474,7 @@ namespace PelsaRix.Client.ViewModels.Support
         {
             try
             {
-                string jwToken = TokenStore.GetAccessToken();
-                var api = new ApiService(jwToken);
+                var api = new ApiService(TokenStore.GetAccessToken());
 
                 // The balance comes from the home API base, not the ticket API.
                 string url = $"{ConstantsComon.HomeApiUrl}/api/Credit/balance";

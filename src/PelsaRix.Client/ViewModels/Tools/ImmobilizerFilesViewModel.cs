@@ -493,7 +493,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 // A zero or negative category ID is sent as no category filter.
                 _activeCategoryId = CategoryId.HasValue && CategoryId.Value > 0
                     ? CategoryId
-                    : (int?)null;
+                    : null;
             }
 
             try

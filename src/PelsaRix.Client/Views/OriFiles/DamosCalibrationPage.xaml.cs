@@ -35,25 +35,25 @@ namespace PelsaRix.Client.Views.OriFiles
 		private void LogVisualTree()
 		{
 			AppLogger.Log("--- START RUNTIME VISUAL TREE INSPECTION ---");
-			List<LoadingOverlay> list = new List<LoadingOverlay>();
-			FindOverlays(this, list);
-			AppLogger.Log($"Found {list.Count} LoadingOverlay instances in the visual tree.");
-			int num = 1;
-			foreach (LoadingOverlay item in list)
+			List<LoadingOverlay> overlays = new List<LoadingOverlay>();
+			FindOverlays(this, overlays);
+			AppLogger.Log($"Found {overlays.Count} LoadingOverlay instances in the visual tree.");
+			int instanceNumber = 1;
+			foreach (LoadingOverlay item in overlays)
 			{
-				string text = ((!string.IsNullOrEmpty(item.Name)) ? item.Name : "(Unnamed)");
+				string overlayName = ((!string.IsNullOrEmpty(item.Name)) ? item.Name : "(Unnamed)");
 				Visibility visibility = item.Visibility;
-				string text2 = item.DataContext?.GetType().Name ?? "null";
-				string text3 = BindingOperations.GetBinding(item, LoadingOverlay.IsActiveProperty)?.Path?.Path ?? "None";
-				string text4 = BindingOperations.GetBinding(item, UIElement.VisibilityProperty)?.Path?.Path ?? "None";
-				AppLogger.Log($"Instance {num}: Name={text}, Visibility={visibility}, DataContext={text2}");
-				AppLogger.Log($"Instance {num} Bindings: IsActive -> {text3}, Visibility -> {text4}");
-				num++;
+				string dataContextTypeName = item.DataContext?.GetType().Name ?? "null";
+				string isActiveBindingPath = BindingOperations.GetBinding(item, LoadingOverlay.IsActiveProperty)?.Path?.Path ?? "None";
+				string visibilityBindingPath = BindingOperations.GetBinding(item, UIElement.VisibilityProperty)?.Path?.Path ?? "None";
+				AppLogger.Log($"Instance {instanceNumber}: Name={overlayName}, Visibility={visibility}, DataContext={dataContextTypeName}");
+				AppLogger.Log($"Instance {instanceNumber} Bindings: IsActive -> {isActiveBindingPath}, Visibility -> {visibilityBindingPath}");
+				instanceNumber++;
 			}
 			AppLogger.Log("--- END RUNTIME VISUAL TREE INSPECTION ---");
 		}
 
-		private void FindOverlays(DependencyObject parent, List<LoadingOverlay> list)
+		private void FindOverlays(DependencyObject parent, List<LoadingOverlay> overlays)
 		{
 			if (parent == null)
 			{
@@ -65,9 +65,9 @@ namespace PelsaRix.Client.Views.OriFiles
 				DependencyObject child = VisualTreeHelper.GetChild(parent, i);
 				if (child is LoadingOverlay item)
 				{
-					list.Add(item);
+					overlays.Add(item);
 				}
-				FindOverlays(child, list);
+				FindOverlays(child, overlays);
 			}
 		}
 	}

@@ -13,21 +13,21 @@ namespace PelsaRix.Client.Views.SystemPages
     /// </summary>
     public partial class UpdateRequiredPage : UserControl
     {
-        private readonly AuthResponse token;
+        private readonly AuthResponse authResponse;
 
         /// <summary>
         /// Initializes a new instance of the <see cref="UpdateRequiredPage"/> class.
         /// </summary>
-        /// <param name="token">Authentication response containing update details.</param>
-        public UpdateRequiredPage(AuthResponse token)
+        /// <param name="authResponse">Authentication response containing update details.</param>
+        public UpdateRequiredPage(AuthResponse authResponse)
         {
             // A null response becomes an empty one, so the texts and the click handler never
             // dereference null.
-            this.token = token ?? new AuthResponse();
+            this.authResponse = authResponse ?? new AuthResponse();
             InitializeComponent();
 
-            MessageTextBlock.Text = this.token.Message;
-            LatestVersionTextBlock.Text = this.token.LatestVersion;
+            MessageTextBlock.Text = this.authResponse.Message;
+            LatestVersionTextBlock.Text = this.authResponse.LatestVersion;
         }
 
         /// <summary>
@@ -38,12 +38,12 @@ namespace PelsaRix.Client.Views.SystemPages
         private void DownloadUpdateButton_Click(object sender, RoutedEventArgs e)
         {
             // Without a link the click does nothing.
-            if (string.IsNullOrWhiteSpace(token?.UpdateUrl))
+            if (string.IsNullOrWhiteSpace(authResponse?.UpdateUrl))
                 return;
 
             // Only absolute http or https links are opened. Anything else gets the same warning as
             // a failed launch.
-            if (!Uri.TryCreate(token.UpdateUrl.Trim(), UriKind.Absolute, out Uri updateUri) ||
+            if (!Uri.TryCreate(authResponse.UpdateUrl.Trim(), UriKind.Absolute, out Uri updateUri) ||
                 (updateUri.Scheme != Uri.UriSchemeHttp && updateUri.Scheme != Uri.UriSchemeHttps))
             {
                 MessageBoxHelper.ShowWarning(Strings.UpdateLinkOpenFailedMessage, Strings.AppTitle);

@@ -174,8 +174,7 @@ namespace PelsaRix.Client.Views.Tools
                     return;
                 }
 
-                string fileContent = File.ReadAllText(filePath, Encoding.UTF8);
-                ContentMarkdownViewer.Markdown = fileContent;
+                ContentMarkdownViewer.Markdown = File.ReadAllText(filePath, Encoding.UTF8);
             }
 
             catch (Exception ex)

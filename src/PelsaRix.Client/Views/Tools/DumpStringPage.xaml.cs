@@ -149,11 +149,11 @@ namespace PelsaRix.Client.Views.Tools
         private async void ExtFilterComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             if (_isDisposed || _loadedIndex == null || _isIndexing) return;
-            var s = SearchTextBox.Text;
-            if (!string.IsNullOrWhiteSpace(s)
-                && s.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(w=>w.Trim()).Any(w => w.Length >= 3))
+            var searchString = SearchTextBox.Text;
+            if (!string.IsNullOrWhiteSpace(searchString)
+                && searchString.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).Select(w=>w.Trim()).Any(w => w.Length >= 3))
             {
-                await EnqueueSearchAsync(s);
+                await EnqueueSearchAsync(searchString);
             }
         }
 
@@ -244,7 +244,7 @@ namespace PelsaRix.Client.Views.Tools
 
                 results = await Task.Run(() =>
                 {
-                    var scored = new List<SearchResult>();
+                    var matchingResults = new List<SearchResult>();
 
                     foreach (var file in indexSnapshot.Files)
                     {
@@ -273,7 +273,7 @@ namespace PelsaRix.Client.Views.Tools
 
                         if (allWordsFound)
                         {
-                            scored.Add(new SearchResult
+                            matchingResults.Add(new SearchResult
                             {
                                 FilePath = file.FilePath,
                                 MatchedStrings = string.Join(", ", matchedStrs.Take(10))
@@ -289,16 +289,16 @@ namespace PelsaRix.Client.Views.Tools
                     {
                         if (request.ExtensionFilter == "X")
                         {
-                            scored = scored.Where(r => string.IsNullOrEmpty(Path.GetExtension(r.FilePath))).ToList();
+                            matchingResults = matchingResults.Where(r => string.IsNullOrEmpty(Path.GetExtension(r.FilePath))).ToList();
                         }
                         else
                         {
                             var expectedExt = "." + request.ExtensionFilter.ToLower();
-                            scored = scored.Where(r => Path.GetExtension(r.FilePath).Equals(expectedExt, StringComparison.OrdinalIgnoreCase)).ToList();
+                            matchingResults = matchingResults.Where(r => Path.GetExtension(r.FilePath).Equals(expectedExt, StringComparison.OrdinalIgnoreCase)).ToList();
                         }
                     }
 
-                    return scored;
+                    return matchingResults;
                 }, token);
             }
             catch (OperationCanceledException)

@@ -28,7 +28,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 		{
 			InitializeComponent();
 			_viewModel = new EcuServiceRequestViewModel(PageId);
-			base.DataContext = _viewModel;
+			DataContext = _viewModel;
 			Loaded += delegate
 			{
 				if (FindName("LoadingOverlayControl") is LoadingOverlay overlay)
@@ -77,24 +77,24 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 				{
 					return;
 				}
-				string[] array = (string[])e.Data.GetData(DataFormats.FileDrop);
-				if (array != null && array.Length != 0)
+				string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
+				if (files != null && files.Length != 0)
 				{
-					string text = array[0];
-					if (string.IsNullOrEmpty(text) || !File.Exists(text))
+					string droppedFile = files[0];
+					if (string.IsNullOrEmpty(droppedFile) || !File.Exists(droppedFile))
 					{
 						MessageBoxHelper.ShowWarning(Strings.DroppedFileDoesNotExistMessage, Strings.Validation);
 					}
 					else
 					{
-						FileValidationResult fileValidationResult = _viewModel.GetFileValidation().ValidateFile(text);
+						FileValidationResult fileValidationResult = _viewModel.GetFileValidation().ValidateFile(droppedFile);
 						if (!fileValidationResult.IsValid)
 						{
 							MessageBoxHelper.ShowWarning(Strings.FileValidationFailed + ":\n\n" + fileValidationResult.ErrorMessage + "\n\n" + Strings.PleaseSelectDifferentFile, Strings.InvalidFile);
 						}
 						else
 						{
-							setPath(text);
+							setPath(droppedFile);
 						}
 					}
 				}

@@ -28,7 +28,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 		{
 			InitializeComponent();
 			_viewModel = new RequestEcuOriFilesViewModel(null);
-			base.DataContext = _viewModel;
+			DataContext = _viewModel;
 			Loaded += delegate
 			{
 				if (FindName("LoadingOverlayControl") is LoadingOverlay overlay)
@@ -119,13 +119,13 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 				{
 					return;
 				}
-				string[] array = (string[])e.Data.GetData(DataFormats.FileDrop);
-				if (array == null || array.Length == 0)
+				string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
+				if (files == null || files.Length == 0)
 				{
 					return;
 				}
-				string text = array[0];
-				if (string.IsNullOrEmpty(text) || !File.Exists(text))
+				string droppedFile = files[0];
+				if (string.IsNullOrEmpty(droppedFile) || !File.Exists(droppedFile))
 				{
 					MessageBoxHelper.ShowWarning(Strings.DroppedFileDoesNotExistMessage, Strings.Validation);
 					return;
@@ -133,14 +133,14 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 				FileValidationService fileValidation = _viewModel.GetFileValidation();
 				if (fileValidation != null)
 				{
-					FileValidationResult fileValidationResult = fileValidation.ValidateFile(text);
+					FileValidationResult fileValidationResult = fileValidation.ValidateFile(droppedFile);
 					if (!fileValidationResult.IsValid)
 					{
 						MessageBoxHelper.ShowWarning(Strings.FileValidationFailed + ":\n\n" + fileValidationResult.ErrorMessage + "\n\n" + Strings.PleaseSelectDifferentFile, Strings.InvalidFile);
 						return;
 					}
 				}
-				_viewModel.ModFilePath = text;
+				_viewModel.ModFilePath = droppedFile;
 			}
 			catch (Exception ex)
 			{
