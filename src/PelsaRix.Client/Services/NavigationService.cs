@@ -81,6 +81,6 @@ namespace PelsaRix.Client.Services
             else
                 GoHome();
         }
-        public void GoHome() => NavigateTo("Home");
+        public void GoHome() => NavigateTo(ViewKeys.Home);
     }
 }

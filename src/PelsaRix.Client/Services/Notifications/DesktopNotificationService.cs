@@ -112,11 +112,11 @@ namespace PelsaRix.Client.Services.Notifications
                     // هدایت به صفحه جزئیات تیکت یا لیست تیکت‌ها
                     if (_lastNotificationTicketId.HasValue)
                     {
-                        NavigationService.Instance.NavigateTo("TicketDetail", _lastNotificationTicketId.Value);
+                        NavigationService.Instance.NavigateTo(ViewKeys.TicketDetail, _lastNotificationTicketId.Value);
                     }
                     else
                     {
-                        NavigationService.Instance.NavigateTo("TicketList", null);
+                        NavigationService.Instance.NavigateTo(ViewKeys.TicketList, null);
                     }
                 });
             }

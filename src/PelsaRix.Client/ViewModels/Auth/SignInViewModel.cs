@@ -112,7 +112,7 @@ namespace PelsaRix.Client.ViewModels.Auth
                     SessionExpiredHandler.Reset();
                     Activated = true;
                     await LoadSubscriptionStateAsync();
-                    NavigationService.Instance.NavigateTo("EcuServicesMenu");
+                    NavigationService.Instance.NavigateTo(ViewKeys.EcuServicesMenu);
                     Services.Sync.TicketSyncCoordinator.Instance.Start();
                     // The sync and the update check are not awaited. Navigation has already
                     // happened, and their failures do not reach this method.
@@ -262,7 +262,7 @@ namespace PelsaRix.Client.ViewModels.Auth
                 if (userResponse.updateRequired)
                 {
                     // Upgrade required — redirect the client to the UpdateRequired view.
-                    NavigationService.Instance.NavigateTo("UpdateRequired", userResponse);
+                    NavigationService.Instance.NavigateTo(ViewKeys.UpdateRequired, userResponse);
                     Isloading = isBusy = false;
                     return;
                 }
@@ -279,7 +279,7 @@ namespace PelsaRix.Client.ViewModels.Auth
                     SessionExpiredHandler.Reset();
                     Activated = true;
                     await LoadSubscriptionStateAsync();
-                    NavigationService.Instance.NavigateTo("EcuServicesMenu");
+                    NavigationService.Instance.NavigateTo(ViewKeys.EcuServicesMenu);
                     Services.Sync.TicketSyncCoordinator.Instance.Start();
                     Helper.DataSyncManager.SyncAllAsync();
                     CheckOptionalUpdateAsync();

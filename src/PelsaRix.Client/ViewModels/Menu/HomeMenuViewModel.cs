@@ -59,7 +59,7 @@ namespace PelsaRix.Client.ViewModels.Menu
 
         private void AboutBtnClick()
         {
-            Services.NavigationService.Instance.NavigateTo("About");
+            Services.NavigationService.Instance.NavigateTo(ViewKeys.About);
         }
         private void ExitBtnClick()
         {
@@ -67,11 +67,11 @@ namespace PelsaRix.Client.ViewModels.Menu
         }
         private void HelpBtnClick()
         {
-            Services.NavigationService.Instance.NavigateTo("Help");
+            Services.NavigationService.Instance.NavigateTo(ViewKeys.Help);
         }
         private void SettingsBtnClick()
         {
-            Services.NavigationService.Instance.NavigateTo("Settings");
+            Services.NavigationService.Instance.NavigateTo(ViewKeys.Settings);
         }
 
 

@@ -714,11 +714,11 @@ namespace PelsaRix.Client.ViewModels.OriFiles
             RefreshSessionExpiredState();
             if (IsSessionExpired)
             {
-                NavigationService.Instance.NavigateTo("SignIn");
+                NavigationService.Instance.NavigateTo(ViewKeys.SignIn);
                 return;
             }
 
-            NavigationService.Instance.NavigateTo("EcuServicesMenu");
+            NavigationService.Instance.NavigateTo(ViewKeys.EcuServicesMenu);
         }
 
         private void NavigateToRequestFiles()
@@ -726,11 +726,11 @@ namespace PelsaRix.Client.ViewModels.OriFiles
             RefreshSessionExpiredState();
             if (IsSessionExpired)
             {
-                NavigationService.Instance.NavigateTo("SignIn");
+                NavigationService.Instance.NavigateTo(ViewKeys.SignIn);
                 return;
             }
 
-            NavigationService.Instance.NavigateTo("RequestOriFiles");
+            NavigationService.Instance.NavigateTo(ViewKeys.RequestOriFiles);
         }
 
         // Wraps a download action with the overlay, a cancellation token and

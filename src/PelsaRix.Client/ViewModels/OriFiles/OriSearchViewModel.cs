@@ -629,14 +629,14 @@ namespace PelsaRix.Client.ViewModels.OriFiles
         {
             RefreshSessionExpiredState();
             NavigationService.Instance.NavigateTo(
-                IsSessionExpired ? "SignIn" : "EcuServicesMenu", null);
+                IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu, null);
         }
 
         private void NavigateToRequestFiles()
         {
             RefreshSessionExpiredState();
             NavigationService.Instance.NavigateTo(
-                IsSessionExpired ? "SignIn" : "RequestOriFiles", null);
+                IsSessionExpired ? ViewKeys.SignIn : ViewKeys.RequestOriFiles, null);
         }
 
         /// <summary>

@@ -378,7 +378,7 @@ namespace PelsaRix.Client.ViewModels.Support
         private void Back()
         {
             // With an expired session, Back leads to sign-in instead of the ticket list.
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? "SignIn" : "TicketList", null);
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.TicketList, null);
         }
 
         protected void OnPropertyChanged(string propertyName)

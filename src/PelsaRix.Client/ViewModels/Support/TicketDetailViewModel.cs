@@ -902,7 +902,7 @@ namespace PelsaRix.Client.ViewModels.Support
                         CustomMessageBox.ShowSuccessToastThreadSafe("Ticket Closed", "Ticket has been closed successfully.");
                         // After a successful close the page navigates away, so no reload follows
                         // here.
-                        NavigationService.Instance.NavigateTo("TicketList", null);
+                        NavigationService.Instance.NavigateTo(ViewKeys.TicketList, null);
                     }
                     else
                     {
@@ -929,7 +929,7 @@ namespace PelsaRix.Client.ViewModels.Support
         {
             // An expired session goes to sign-in, because the ticket list would need a valid
             // token.
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? "SignIn" : "TicketList", null);
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.TicketList, null);
         }
 
         private async Task ReloadTicketData(ApiService apiService)

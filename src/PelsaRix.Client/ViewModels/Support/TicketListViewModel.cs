@@ -563,7 +563,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
             // A null parameter, e.g. a command fired with no selection, is ignored.
             if (ticket == null) return;
-            NavigationService.Instance.NavigateTo("TicketDetail", ticket.Id);
+            NavigationService.Instance.NavigateTo(ViewKeys.TicketDetail, ticket.Id);
         }
 
         private void OpenBalance()
@@ -573,7 +573,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 return;
             }
 
-            NavigationService.Instance.NavigateTo("MyBalance", null);
+            NavigationService.Instance.NavigateTo(ViewKeys.MyBalance, null);
         }
 
         private void CreateTicket()
@@ -583,7 +583,7 @@ namespace PelsaRix.Client.ViewModels.Support
                 return;
             }
 
-            NavigationService.Instance.NavigateTo("CreateTicket", MenuEcu.NewTicket);
+            NavigationService.Instance.NavigateTo(ViewKeys.CreateTicket, MenuEcu.NewTicket);
         }
 
         private void Back()
@@ -591,7 +591,7 @@ namespace PelsaRix.Client.ViewModels.Support
             // Re-reads the global state, so an expiry detected elsewhere sends the user to SignIn
             // instead of the menu.
             RefreshSessionExpiredState();
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? "SignIn" : "EcuServicesMenu", null);
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu, null);
         }
 
         /// <summary>

@@ -927,7 +927,7 @@ namespace PelsaRix.Client.ViewModels.Tools
             _runDebouncedSearchAfterCurrentRequest = false;
             RefreshSessionExpiredState();
 
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? "SignIn" : "EcuServicesMenu");
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu);
         }
 
         /// <summary>

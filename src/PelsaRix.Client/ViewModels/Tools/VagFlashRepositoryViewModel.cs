@@ -852,7 +852,7 @@ namespace PelsaRix.Client.ViewModels.Tools
             RefreshSessionExpiredState();
             // The session state is refreshed just before choosing where to go, so an expiry
             // noticed elsewhere still leads to sign-in.
-            var destination = IsSessionExpired ? "SignIn" : "EcuServicesMenu";
+            var destination = IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu;
             NavigationService.Instance.NavigateTo(destination);
         }
 

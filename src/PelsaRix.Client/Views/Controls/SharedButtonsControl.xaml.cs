@@ -21,7 +21,7 @@ namespace PelsaRix.Client.Views.Controls
             // any other page the button does nothing.
             if (GetLastWordAfterLastDot(navService.Content.ToString()) == "SignInCC")
             {
-                NavigationService.Instance.NavigateTo("Home");
+                NavigationService.Instance.NavigateTo(ViewKeys.Home);
             }
         }
 
@@ -47,7 +47,7 @@ namespace PelsaRix.Client.Views.Controls
 
         private void HomeBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home");
+            NavigationService.Instance.NavigateTo(ViewKeys.Home);
         }
     }
 }

@@ -77,7 +77,7 @@ namespace PelsaRix.Client.Views.Info
 
         private void BackBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home", null);
+            NavigationService.Instance.NavigateTo(ViewKeys.Home, null);
         }
 
         /// <summary>

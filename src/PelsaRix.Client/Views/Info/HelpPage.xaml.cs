@@ -121,7 +121,7 @@ namespace PelsaRix.Client.Views.Info
 
         private void BackBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home", null);
+            NavigationService.Instance.NavigateTo(ViewKeys.Home, null);
         }
     }
     public class HtmlFileEntry

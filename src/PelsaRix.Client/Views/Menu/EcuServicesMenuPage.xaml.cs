@@ -15,12 +15,12 @@ namespace PelsaRix.Client.Views.Menu
 
         private void BackBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home", null);
+            NavigationService.Instance.NavigateTo(ViewKeys.Home, null);
         }
 
         private void Tickets_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("TicketList", null);
+            NavigationService.Instance.NavigateTo(ViewKeys.TicketList, null);
         }
 
         /// <summary>

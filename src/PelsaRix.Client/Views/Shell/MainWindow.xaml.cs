@@ -34,7 +34,7 @@ namespace PelsaRix.Client.Views.Shell
             App.MainFrame = MainFrame;
             
             // Initialize navigation to Home page
-            PelsaRix.Client.Services.NavigationService.Instance.NavigateTo("Home");
+            PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(ViewKeys.Home);
 
             // Set window title and bar text from client configuration
             Title = ApplicationInfo.AppTitle;

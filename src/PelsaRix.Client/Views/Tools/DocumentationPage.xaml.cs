@@ -192,7 +192,7 @@ namespace PelsaRix.Client.Views.Tools
 
         private void BackBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home");
+            NavigationService.Instance.NavigateTo(ViewKeys.Home);
         }
 
         #endregion

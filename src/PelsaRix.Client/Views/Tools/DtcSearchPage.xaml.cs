@@ -201,7 +201,7 @@ namespace PelsaRix.Client.Views.Tools
         // Return to the main dashboard.
         private void BackBtn_Click(object sender, RoutedEventArgs e)
         {
-            NavigationService.Instance.NavigateTo("Home");
+            NavigationService.Instance.NavigateTo(ViewKeys.Home);
         }
 
         #endregion

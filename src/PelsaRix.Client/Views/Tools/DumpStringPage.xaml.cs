@@ -16,6 +16,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
 using System.Windows.Threading;
+using PelsaRix.Client.Services;
 
 namespace PelsaRix.Client.Views.Tools
 {
@@ -711,7 +712,7 @@ namespace PelsaRix.Client.Views.Tools
             _isDisposed = true;
             _searchTimer.Stop();
             InvalidateCurrentSearch();
-            PelsaRix.Client.Services.NavigationService.Instance.NavigateTo("Home", null);
+            PelsaRix.Client.Services.NavigationService.Instance.NavigateTo(ViewKeys.Home, null);
         }
 
         private async void RefreshIndexButton_Click(object sender, RoutedEventArgs e)

@@ -516,7 +516,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 // The ticket list is invalidated before navigating to it, so it is marked stale by
                 // the time it is shown.
                 TicketListViewModel.Invalidate();
-                NavigationService.Instance.NavigateTo("TicketList");
+                NavigationService.Instance.NavigateTo(ViewKeys.TicketList);
             }
             else
             {
@@ -566,7 +566,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                     AppLogger.Log("RequestOriFile: request sent successfully.");
                     MessageBoxHelper.ShowInfo(Strings.FileSentSuccessfully, Strings.Success);
                     TicketListViewModel.Invalidate();
-                    NavigationService.Instance.NavigateTo("TicketList");
+                    NavigationService.Instance.NavigateTo(ViewKeys.TicketList);
                 }
                 else
                 {
@@ -596,7 +596,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
         {
             // After the session has expired, Back leads to sign-in instead of the ECU services
             // menu.
-            NavigationService.Instance.NavigateTo(IsSessionExpired ? "SignIn" : "EcuServicesMenu");
+            NavigationService.Instance.NavigateTo(IsSessionExpired ? ViewKeys.SignIn : ViewKeys.EcuServicesMenu);
         }
 
         #endregion
