@@ -59,15 +59,4 @@ namespace PelsaRix.Client.Shared.ViewModels
 
         private static T Cast(object parameter) => parameter is T value ? value : default(T);
     }
-
-    /// <summary>
-    /// The same command as <see cref="RelayCommand{T}"/>, under the name some view models use.
-    /// </summary>
-    public class RelayCommand2<T> : RelayCommand<T>
-    {
-        public RelayCommand2(Action<T> execute, Func<T, bool> canExecute = null)
-            : base(execute, canExecute)
-        {
-        }
-    }
 }

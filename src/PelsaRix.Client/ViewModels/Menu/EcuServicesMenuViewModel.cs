@@ -45,7 +45,7 @@ namespace PelsaRix.Client.ViewModels.Menu
             if (ServiceLocator.IsRegistered<ISubscriptionStateService>())
                 ServiceLocator.Get<ISubscriptionStateService>().RefreshSubscriptionStateAsync();
 
-            ImageClickCommand = new RelayCommand2<ImageItemViewModel>(OnImageClick, null);
+            ImageClickCommand = new RelayCommand<ImageItemViewModel>(OnImageClick, null);
             Images = new ObservableCollection<ImageItemViewModel>();
             Images.Add(new ImageItemViewModel { ImageSource = "/Images/Tools/PelsaRixIcon.png", Title = Constants.MenuEcu.Solutions, SubTitle = Strings.Common_VerySoon ,Description = ""});
 

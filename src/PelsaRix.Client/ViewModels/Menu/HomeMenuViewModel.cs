@@ -35,7 +35,7 @@ namespace PelsaRix.Client.ViewModels.Menu
             SettingsBtnClickCommand = new RelayCommand(SettingsBtnClick);
 
 
-            ImageClickCommand = new RelayCommand2<ImageItemViewModel>(OnImageClick);
+            ImageClickCommand = new RelayCommand<ImageItemViewModel>(OnImageClick);
             Images = new ObservableCollection<ImageItemViewModel>();
 
             // Populate Images from ToolRegistry — adding a new tool now only

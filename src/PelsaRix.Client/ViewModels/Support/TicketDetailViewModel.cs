@@ -66,7 +66,7 @@ namespace PelsaRix.Client.ViewModels.Support
             BackCommand = new RelayCommand(Back);
             // The returned Task is not awaited. DownloadFileAsync catches its own exceptions.
             DownloadOriginalCommand = new RelayCommand(() => DownloadOriginalAsync(), () => !IsDownloading);
-            DownloadMessageAttachmentCommand = new RelayCommand2<TicketMessageViewModel>(message => DownloadMessageAttachmentAsync(message), message => !IsDownloading && message != null && message.HasAttachment);
+            DownloadMessageAttachmentCommand = new RelayCommand<TicketMessageViewModel>(message => DownloadMessageAttachmentAsync(message), message => !IsDownloading && message != null && message.HasAttachment);
             DownloadSolutionFileCommand = new RelayCommand(() =>
             {
                 // The latest admin attachment is read at click time, so the file downloaded is the

@@ -141,7 +141,7 @@ namespace PelsaRix.Client.ViewModels.Support
 
             LoadCommand = new RelayCommand(Load, () => !_isBusy && !IsSessionExpired);
             BackCommand = new RelayCommand(Back);
-            OpenDetailCommand = new RelayCommand2<TicketViewModel>(OpenDetail, _ => !IsSessionExpired);
+            OpenDetailCommand = new RelayCommand<TicketViewModel>(OpenDetail, _ => !IsSessionExpired);
             OpenBalanceCommand = new RelayCommand(OpenBalance, () => !IsSessionExpired);
             CreateTicketCommand = new RelayCommand(CreateTicket, () => !IsSessionExpired);
             // The CanExecute checks only the session. Page bounds are checked in the handlers and

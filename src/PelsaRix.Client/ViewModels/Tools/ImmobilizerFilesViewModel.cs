@@ -93,7 +93,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 async () => await ChangePageAsync(CurrentPage + 1),
                 CanGoNext);
 
-            DownloadCommand = new RelayCommand2<OriSearchResultItem>(
+            DownloadCommand = new RelayCommand<OriSearchResultItem>(
                 ExecuteDownload,
                 CanExecuteDownload);
 
