@@ -88,12 +88,12 @@ namespace PelsaRix.Client.AppHelper
 
         public static void Show(string message)
         {
-            ShowDialog(message, Strings.Dialog_Message_Title, MessageBoxImage.Asterisk, MessageBoxButton.OK);
+            ShowDialog(message, Strings.Dialog_Message_Title, MessageBoxImage.Information, MessageBoxButton.OK);
         }
 
         public static void ShowInfo(string message, string? title = null)
         {
-            ShowDialog(message, title ?? Strings.Dialog_Message_Title, MessageBoxImage.Asterisk, MessageBoxButton.OK);
+            ShowDialog(message, title ?? Strings.Dialog_Message_Title, MessageBoxImage.Information, MessageBoxButton.OK);
         }
 
         public static void ErrorShow(string message)
@@ -105,12 +105,12 @@ namespace PelsaRix.Client.AppHelper
                 return;
             }
 
-            ShowDialog(message, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+            ShowDialog(message, Strings.Error, MessageBoxImage.Error, MessageBoxButton.OK);
         }
 
         public static void ShowWarning(string message, string? title = null)
         {
-            ShowDialog(message, title ?? Strings.Validation, MessageBoxImage.Exclamation, MessageBoxButton.OK);
+            ShowDialog(message, title ?? Strings.Validation, MessageBoxImage.Warning, MessageBoxButton.OK);
         }
 
         public static MessageBoxResult Ask(string message, string title)
@@ -133,7 +133,7 @@ namespace PelsaRix.Client.AppHelper
             ShowDialogCore(
                 Strings.SessionExpiredMessage,
                 Strings.SessionExpiredTitle,
-                MessageBoxImage.Exclamation,
+                MessageBoxImage.Warning,
                 MessageBoxButton.OK);
         }
 
@@ -144,7 +144,7 @@ namespace PelsaRix.Client.AppHelper
             ShowDialog(
                 Strings.NetworkErrorMessage,
                 Strings.NetworkErrorTitle,
-                MessageBoxImage.Exclamation,
+                MessageBoxImage.Warning,
                 MessageBoxButton.OK);
         }
 
@@ -195,7 +195,7 @@ namespace PelsaRix.Client.AppHelper
 
             // After expiry, errors (Hand) and warnings (Exclamation) are dropped, while
             // information and question dialogs still show.
-            return icon == MessageBoxImage.Hand || icon == MessageBoxImage.Exclamation;
+            return icon == MessageBoxImage.Error || icon == MessageBoxImage.Warning;
         }
 
         private static bool IsSessionExpiredTitle(string? title)

@@ -179,7 +179,7 @@ namespace PelsaRix.Client.Helper
                 // Treat success and typical client errors (400, 429) as valid response bodies we may want to deserialize
                 if (!response.IsSuccessStatusCode &&
                     response.StatusCode != HttpStatusCode.BadRequest &&
-                    response.StatusCode != (HttpStatusCode)429)
+                    response.StatusCode != HttpStatusCode.TooManyRequests)
                 {
                     // Any status other than success, 400 or 429 ends here. The body is read only
                     // so it can be carried in the ApiException.

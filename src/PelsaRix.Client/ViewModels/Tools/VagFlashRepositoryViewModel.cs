@@ -509,7 +509,7 @@ namespace PelsaRix.Client.ViewModels.Tools
 
                 
                 // User-friendly message
-                MessageBoxHelper.ShowDialog($"{Strings.SearchFailedMessage}: {SupportErrorHelper.GetUserFriendlyMessage(ex)}", Strings.SearchErrorTitle, MessageBoxImage.Hand, MessageBoxButton.OK);
+                MessageBoxHelper.ShowDialog($"{Strings.SearchFailedMessage}: {SupportErrorHelper.GetUserFriendlyMessage(ex)}", Strings.SearchErrorTitle, MessageBoxImage.Error, MessageBoxButton.OK);
             }
             finally
             {
@@ -748,7 +748,7 @@ namespace PelsaRix.Client.ViewModels.Tools
                 }
 
                 
-                MessageBoxHelper.ShowDialog($"{Strings.DownloadFailed}: {SupportErrorHelper.GetUserFriendlyMessage(ex)}", Strings.DownloadErrorTitle, MessageBoxImage.Hand, MessageBoxButton.OK);
+                MessageBoxHelper.ShowDialog($"{Strings.DownloadFailed}: {SupportErrorHelper.GetUserFriendlyMessage(ex)}", Strings.DownloadErrorTitle, MessageBoxImage.Error, MessageBoxButton.OK);
             }
             finally
             {

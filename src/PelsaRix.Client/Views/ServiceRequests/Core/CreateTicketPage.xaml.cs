@@ -118,7 +118,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
                 MessageBoxHelper.ShowDialog(
                     PelsaRix.Client.Resources.Strings.Strings.Error_SelectFilePrefix + PelsaRix.Client.Resources.Strings.Strings.GenericErrorMessage,
                     PelsaRix.Client.Resources.Strings.Strings.Error,
-                    MessageBoxImage.Hand,
+                    MessageBoxImage.Error,
                     MessageBoxButton.OK);
             }
         }
@@ -228,7 +228,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
                 MessageBoxHelper.ShowDialog(
                     PelsaRix.Client.Resources.Strings.Strings.ErrorProcessingDroppedFilePrefix + PelsaRix.Client.Resources.Strings.Strings.GenericErrorMessage,
                     PelsaRix.Client.Resources.Strings.Strings.Error,
-                    MessageBoxImage.Hand,
+                    MessageBoxImage.Error,
                     MessageBoxButton.OK);
             }
         }

@@ -142,7 +142,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
                 MessageBoxHelper.ShowDialog(
                     Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage,
                     Strings.Error,
-                    MessageBoxImage.Hand,
+                    MessageBoxImage.Error,
                     MessageBoxButton.OK);
             }
         }

@@ -102,7 +102,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 			catch (Exception ex)
 			{
 				AppLogger.LogError(logTag, ex);
-				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Error, MessageBoxButton.OK);
 			}
 		}
 

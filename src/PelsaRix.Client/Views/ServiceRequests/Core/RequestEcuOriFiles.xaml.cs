@@ -81,7 +81,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 			catch (Exception ex)
 			{
 				AppLogger.LogError("BrowseModFile_Click", ex);
-				MessageBoxHelper.ShowDialog(Strings.Error_SelectFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+				MessageBoxHelper.ShowDialog(Strings.Error_SelectFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Error, MessageBoxButton.OK);
 			}
 		}
 
@@ -145,7 +145,7 @@ namespace PelsaRix.Client.Views.ServiceRequests.Core
 			catch (Exception ex)
 			{
 				AppLogger.LogError("ModFileDrop_Drop", ex);
-				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Hand, MessageBoxButton.OK);
+				MessageBoxHelper.ShowDialog(Strings.ErrorProcessingDroppedFilePrefix + Strings.GenericErrorMessage, Strings.Error, MessageBoxImage.Error, MessageBoxButton.OK);
 			}
 		}
 	}
