@@ -36,7 +36,7 @@ namespace PelsaRix.StubApi
             group.MapPost(tickets + "/{id:int}/reply", Reply);
             group.MapPost(tickets + "/{id:int}/close", Close);
             group.MapGet("/api/Support/sync-status", SyncStatus);
-            group.MapPost(Program.ApiPath(ConstantsComon.Api.SupportApiUrlUploadFile3), UploadTicket);
+            group.MapPost(Program.ApiPath(ConstantsComon.Api.SupportApiUrlUploadTicket), UploadTicket);
 
             group.MapGet("/api/Credit/balance", (HttpContext context, StubStore store) =>
             {

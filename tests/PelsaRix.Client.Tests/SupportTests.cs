@@ -124,7 +124,7 @@ namespace PelsaRix.Client.Tests
         private static async Task<int> CreateTicketAsync(string message, CancellationToken pageToken = default)
         {
             using (var response = await new SupportTicketService().SendSupportTicketAsync(
-                "client-1", "Request ORI file", message, ConstantsComon.Api.SupportApiUrlUploadFile3,
+                "client-1", "Request ORI file", message, ConstantsComon.Api.SupportApiUrlUploadTicket,
                 new List<string> { "ORI File Request" }, pageToken: pageToken))
             {
                 Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());

@@ -81,7 +81,7 @@ namespace PelsaRix.Client.Models
             public static string OFFx17fls = "x17 OFF";
             
             public static string NewTicket = "New Ticket";
-            public static string MieligeVericator = "Veriication Kilometrage";
+            public static string MileageVerification = "Veriication Kilometrage";
         }
 
         #endregion

@@ -25,7 +25,7 @@ namespace PelsaRix.Shared.Constants
             public static string OriFilesDownloadUrl => HomeApiUrl + "/api/orifiles/download";
 
             public static string TicketApi => HomeApiUrl + "/api/Support/tickets";
-            public static string SupportApiUrlUploadFile3 => HomeApiUrl + "/api/Support/upload-ticket";
+            public static string SupportApiUrlUploadTicket => HomeApiUrl + "/api/Support/upload-ticket";
 
             public static string DtcVersionUrl => HomeApiUrl + "/api/data/dtc/version";
             public static string DtcDownloadUrl => HomeApiUrl + "/api/data/dtc/download";

@@ -231,7 +231,7 @@ namespace PelsaRix.Client.ViewModels.Support
         /// The session's access token, the only token the program has. Empty when there is none,
         /// never an exception.
         /// </summary>
-        protected Task<string> GetFirebaseTokenSafeAsync()
+        protected Task<string> GetAccessTokenSafeAsync()
         {
             try
             {
@@ -239,7 +239,7 @@ namespace PelsaRix.Client.ViewModels.Support
             }
             catch (Exception ex)
             {
-                AppLogger.LogError("SupportBaseViewModel.GetFirebaseTokenSafeAsync", ex);
+                AppLogger.LogError("SupportBaseViewModel.GetAccessTokenSafeAsync", ex);
                 return Task.FromResult(string.Empty);
             }
         }

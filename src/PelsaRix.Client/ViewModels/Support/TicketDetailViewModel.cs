@@ -785,13 +785,11 @@ namespace PelsaRix.Client.ViewModels.Support
                 var apiService = new ApiService(TokenStore.GetAccessToken());
                 string url = $"{ConstantsComon.HomeApiUrl}/api/Support/tickets/{_ticketId}/reply";
 
-                string replyContent = description;
-
                 // Handle File Upload; disposing the request closes the form and the file stream.
                 using var request = new HttpRequestMessage(HttpMethod.Post, url);
                 MultipartFormDataContent form = new MultipartFormDataContent();
                 // The "content" field is always sent, even when empty.
-                form.Add(new StringContent(replyContent ?? ""), "content");
+                form.Add(new StringContent(description ?? ""), "content");
 
                 if (!string.IsNullOrEmpty(AttachedFilePath))
                 {

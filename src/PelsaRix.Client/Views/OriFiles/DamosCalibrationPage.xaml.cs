@@ -16,7 +16,7 @@ using System.Windows.Data;
 
 namespace PelsaRix.Client.Views.OriFiles
 {
-	public partial class DamosCalibrationPage : UserControl, IComponentConnector
+	public partial class DamosCalibrationPage : UserControl
 	{
 		private readonly DamosCalibrationViewModel _viewModel;
 
@@ -24,7 +24,7 @@ namespace PelsaRix.Client.Views.OriFiles
 		{
 			InitializeComponent();
 			_viewModel = new DamosCalibrationViewModel();
-			base.DataContext = _viewModel;
+			DataContext = _viewModel;
 			Loaded += delegate
 			{
 				_viewModel.RefreshSessionExpiredState();

@@ -16,7 +16,7 @@ using System.Windows.Data;
 
 namespace PelsaRix.Client.Views.OriFiles
 {
-	public partial class OriSearchPage : UserControl, IComponentConnector
+	public partial class OriSearchPage : UserControl
 	{
 		private readonly OriSearchViewModel _viewModel;
 
@@ -24,7 +24,7 @@ namespace PelsaRix.Client.Views.OriFiles
 		{
 			InitializeComponent();
 			_viewModel = new OriSearchViewModel();
-			base.DataContext = _viewModel;
+			DataContext = _viewModel;
 			Loaded += delegate
 			{
 				_viewModel.RefreshSessionExpiredState();

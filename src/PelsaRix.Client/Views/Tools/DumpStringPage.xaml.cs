@@ -541,7 +541,7 @@ namespace PelsaRix.Client.Views.Tools
             if (_isIndexing) return;
             _isIndexing = true;
             InvalidateCurrentSearch();
-            isLoading.IsLoading = true;
+            loadingSpinner.IsLoading = true;
             BrowseButton.IsEnabled = false;
             RefreshIndexButton.IsEnabled = false;
 
@@ -650,7 +650,7 @@ namespace PelsaRix.Client.Views.Tools
                 // Reset even when the page was left, so a later Loaded can index again and shows
                 // no loading indicator.
                 _isIndexing = false;
-                isLoading.IsLoading = false;
+                loadingSpinner.IsLoading = false;
                 if (!_isDisposed)
                 {
                     BrowseButton.IsEnabled = true;

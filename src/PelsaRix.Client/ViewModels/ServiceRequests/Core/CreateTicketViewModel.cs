@@ -446,7 +446,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
             {
                 SetBusy(true, Shared.Resources.Strings.Strings.Loading);
 
-                var token = await GetFirebaseTokenSafeAsync();
+                var token = await GetAccessTokenSafeAsync();
                 // Returning here still passes through finally, so the busy state is cleared when
                 // no token is obtained.
                 if (string.IsNullOrWhiteSpace(token)) return;

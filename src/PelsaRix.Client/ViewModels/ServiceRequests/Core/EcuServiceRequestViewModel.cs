@@ -233,7 +233,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
             {
                 SetBusy(true, Strings.PreparingUpload);
 
-                var token = await GetFirebaseTokenSafeAsync();
+                var token = await GetAccessTokenSafeAsync();
                 if (string.IsNullOrWhiteSpace(token)) return;
 
                 var message = BuildMessage(files);
@@ -329,7 +329,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 MessageBoxHelper.ShowDialog(
                     Strings.Error_SelectFilePrefix + Strings.GenericErrorMessage,
                     Strings.Error,
-                    MessageBoxImage.Hand,
+                    MessageBoxImage.Error,
                     MessageBoxButton.OK);
             }
         }

@@ -474,7 +474,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
             };
             var httpClient = new ProgressHttpClient(uploadClient);
 
-            string url = ConstantsComon.HomeApiUrl + "/api/Support/upload-ticket";
+            string url = ConstantsComon.Api.SupportApiUrlUploadTicket;
 
             // Form field names and the fixed subject and operation text are what the endpoint
             // receives, so renaming any of them changes the request.
@@ -550,7 +550,7 @@ namespace PelsaRix.Client.ViewModels.ServiceRequests.Core
                 GetCurrentUserId(),
                 "Request ORI file",
                 ecuMessage,
-                ConstantsComon.Api.SupportApiUrlUploadFile3,
+                ConstantsComon.Api.SupportApiUrlUploadTicket,
                 new List<string> { "ORI File Request" },
                 pageToken: PageToken
             );
