@@ -50,17 +50,17 @@ namespace PelsaRix.Client.Shared.Helpers
             HardwareInformation.DeviceName = "";
             // Must run last, because the hash reads Cpu, Hdd, MotherboardSerialNumber and IsDevice
             // set above.
-            HardwareInformation.HardwareHash = GetHardwareHash();
+            HardwareInformation.HardwareHash = GetHardareHash();
             return HardwareInformation;
         }
 
-        private string GetRegistrationInfo()
+        private string GetRegistratinInfo()
         {
             var stringToEncrypt = JsonConvert.SerializeObject(HardwareInformation);
             return EncryptionService.Encrypt(stringToEncrypt);
         }
 
-        private string GetHardwareHash()
+        private string GetHardareHash()
         {
             // Only these four fields go into the hash, so changes to the OS version or DeviceId
             // leave it unchanged. Member order fixes the JSON text.
