@@ -7,7 +7,7 @@ namespace PelsaRix.Client.Shared.Helpers
         /// <summary>
         /// Any exception yields false instead of propagating, so callers always get a boolean.
         /// </summary>
-        public static bool IsInternetAndServerAvailable()
+        public static bool IsNetworkAvailable()
         {
             try
             {
