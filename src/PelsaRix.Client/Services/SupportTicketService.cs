@@ -33,7 +33,8 @@ namespace PelsaRix.Client.Services
                 // whichever comes first.
                 timeoutCts.CancelAfter(TimeSpan.FromSeconds(120));
 
-                var response = await api.PostMultipartWithRefreshAsync(apiUrl, form =>
+                // The response is returned undisposed, so the caller owns it and must dispose it.
+                return await api.PostMultipartWithRefreshAsync(apiUrl, form =>
                 {
                     form.Add(new StringContent(clientId), "ClientId");
                     form.Add(new StringContent(subject), "Subject");
@@ -46,9 +47,6 @@ namespace PelsaRix.Client.Services
                             form.Add(new StringContent(op), "Operations");
                     }
                 }, timeoutCts.Token);
-
-                // The response is returned undisposed, so the caller owns it and must dispose it.
-                return response;
             }
         }
     }
